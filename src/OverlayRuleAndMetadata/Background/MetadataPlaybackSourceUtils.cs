@@ -1,0 +1,93 @@
+using System;
+using VideoOS.Platform.Data;
+using MELTALIX.Enhancer.XMLParser;
+
+namespace OverlayRuleAndMetadata.Background
+{
+    internal class MetadataPlaybackSourceUtils
+    {
+        /// <summary>
+        /// Reads the single metadata record at the requested time with no frame-type filtering.
+        /// </summary>
+        public static MetadataPlaybackData GetMetadata(MetadataPlaybackSource playbacksource, DateTime dateTime)
+        {
+            return playbacksource.Get(dateTime);
+        }
+
+        public static MetadataPlaybackData GetFrameBaseMetadata(MetadataPlaybackSource playbacksource, DateTime dateTime)
+        {
+            var retryCount = 0;
+            if (playbacksource == null)
+            {
+                return null;
+            }
+            var metadata = playbacksource.Get(dateTime);
+            retryCount++;
+            if (IsReachEndMetadata(metadata))
+            {
+                return null;
+            }
+            if (IsFrameBaseMetadata(metadata))
+            {
+                return metadata;
+            }
+            // Without a following record there is nothing to step to, so the forward scan is
+            // skipped.
+            if (metadata.NextDateTime.HasValue == false)
+            {
+                return null;
+            }
+
+            // Scanning forward is bounded to 100 ms past the requested time, so a seek never walks
+            // far into later recordings.
+            var maxDateTime = dateTime.AddMilliseconds(100);
+            do
+            {
+                metadata = playbacksource.GetNext();
+                retryCount++;
+                if (IsReachEndMetadata(metadata))
+                {
+                    break;
+                }
+                if (IsFrameBaseMetadata(metadata))
+                {
+                    return metadata;
+                }
+                if (metadata.NextDateTime.HasValue == false)
+                {
+                    break;
+                }
+                // Stops once the next record starts beyond the window, e.g. requested 12:00:00.000
+                // stops when the next record is after 12:00:00.100.
+                if (metadata.NextDateTime > maxDateTime)
+                {
+                    break;
+                }
+            } while (true);
+            return null;
+        }
+
+        private static bool IsReachEndMetadata(MetadataPlaybackData meta)
+        {
+            return meta == null;
+        }
+
+        /// <summary>
+        /// Only parsed event XML that carries all-variables or all-grouped JSON counts as a frame
+        /// record; an empty metadata string is rejected before parsing.
+        /// </summary>
+        private static bool IsFrameBaseMetadata(MetadataPlaybackData meta)
+        {
+            var xmlString = meta.Content.GetMetadataString();
+            if (string.IsNullOrEmpty(xmlString))
+            {
+                return false;
+            }
+            var data = XMLParser.Parse(xmlString);
+            return data != null
+                && data.XMLType == XMLType.Event
+                && (data.JsonRawDataTag == MetaDataJsonTag.AllVariables
+                    || data.JsonRawDataTag == MetaDataJsonTag.AllGrouped);
+        }
+    }
+}
