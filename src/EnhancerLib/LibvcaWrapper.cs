@@ -157,14 +157,7 @@ namespace EnhancerLib
                 // Starts at all zeros; whatever the native call leaves unwritten is returned as
                 // zero.
                 LibvcaBoundingBox boundingBox;
-                boundingBox.leftTop.x = 0;
-                boundingBox.leftTop.y = 0;
-                boundingBox.rightTop.x = 0;
-                boundingBox.rightTop.y = 0;
-                boundingBox.leftBottom.x = 0;
-                boundingBox.leftBottom.y = 0;
-                boundingBox.rightBottom.x = 0;
-                boundingBox.rightBottom.y = 0;
+                boundingBox.Points = new PointF[8];
 
                 LibvcaWrapper_GetProjectedBoundingBox(m_libCtx, ref point,
                     objectH, bboxW, bboxH, ref boundingBox);

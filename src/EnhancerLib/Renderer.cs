@@ -523,16 +523,16 @@ namespace EnhancerLib
             // These defaults turn everything on except tracking position and object ID.
             RendererVCAOption option = new RendererVCAOption();
 
-            option.Enable = (uint)1;
-            option.ShowRule = (uint)1;
-            option.ShowRuleName = (uint)1;
-            option.ShowTrackingBlock = (uint)1;
-            option.ShowTrackingPosition = (uint)0;
-            option.ShowObjectID = (uint)0;
-            option.ShowObjectDuration = (uint)1;
-            option.ShowObjectSpeed = (uint)1;
-            option.ShowExclusiveArea = (uint)1;
-            option.ShowCellMotion = (uint)1;
+            option.Enable = 1;
+            option.ShowRule = 1;
+            option.ShowRuleName = 1;
+            option.ShowTrackingBlock = 1;
+            option.ShowTrackingPosition = 0;
+            option.ShowObjectID = 0;
+            option.ShowObjectDuration = 1;
+            option.ShowObjectSpeed = 1;
+            option.ShowExclusiveArea = 1;
+            option.ShowCellMotion = 1;
 
             return option;
         }

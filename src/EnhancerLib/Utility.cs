@@ -95,6 +95,13 @@ namespace EnhancerLib
     }
 
     [StructLayout(LayoutKind.Sequential)]
+    public struct LibvcaPoint2I
+    {
+        public int x;
+        public int y;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
     public struct LibvcaBoundingBox
     {
         /// <summary>

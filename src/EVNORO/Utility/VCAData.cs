@@ -52,4 +52,85 @@ namespace EVNORO.Utility
         }
     }
 
+    /// <summary>
+    /// Data holds IsScheduled and the rules of both modes, under Roi or ScheduledRoi; each mode
+    /// holds, under a rule type's name, the list of rules of that type.
+    /// </summary>
+    class VCARule : VCAData
+    {
+        private static readonly string[] RuleTypes = {
+            GlobalVar.LINE_CROSSING_DETECTION_TAG, GlobalVar.EXCLUSIVE_AREA_TAG, GlobalVar.RUNNING_DETECTION_TAG,
+            GlobalVar.SMART_TRACKING_DETECTION_TAG, GlobalVar.FACE_DETECTION_TAG, GlobalVar.UNATTENDED_OBJECT_DETECTION_TAG,
+            GlobalVar.MISSING_OBJECT_DETECTION_TAG, GlobalVar.INSTRUSION_DETECTION_TAG, GlobalVar.LOITERING_DETECTION_TAG,
+            GlobalVar.CROWD_DETECTION_TAG, GlobalVar.MOTION_DETECTION_TAG };
+
+        public VCARule(string dateTime) : base(dateTime)
+        {
+        }
+
+        public override bool Parse(Dictionary<string, object> vca, ref List<Dictionary<string, object>> events)
+        {
+            var data = Payload(vca, GlobalVar.DATA_TAG);
+            if (data == null) return false;
+            object scheduled;
+            bool isScheduled = data.TryGetValue(GlobalVar.IS_SCHEDULED_TAG, out scheduled) && scheduled is bool && (bool)scheduled;
+            var roi = Payload(data, isScheduled ? GlobalVar.RULE_OF_SCHEDULE_MODE_TAG : GlobalVar.RULE_OF_MAIN_MODE_TAG);
+            if (roi == null) return false;
+            foreach (var ruleType in RuleTypes)
+            {
+                AddRecords(roi, ruleType, GlobalVar.TYPE_RULE, GlobalVar.RULE_TYPE_TAG, _dateTime, events,
+                    rule => rule[GlobalVar.IS_SCHEDULED_TAG] = isScheduled);
+            }
+            return true;
+        }
+
+        internal static Dictionary<string, object> Payload(Dictionary<string, object> dict, string key)
+        {
+            object value;
+            return dict.TryGetValue(key, out value) ? value as Dictionary<string, object> : null;
+        }
+
+        /// <summary>
+        /// Each dictionary in the list under typeName is stamped with the tag, time and type and
+        /// handed on.
+        /// </summary>
+        internal static void AddRecords(Dictionary<string, object> payload, string typeName, string tag, string typeKey,
+            string dateTime, List<Dictionary<string, object>> events, System.Action<Dictionary<string, object>> stamp)
+        {
+            object value;
+            if (!payload.TryGetValue(typeName, out value) || !(value is System.Collections.IList)) return;
+            foreach (var item in (System.Collections.IList)value)
+            {
+                var record = item as Dictionary<string, object>;
+                if (record == null) continue;
+                record[GlobalVar.JSON_TYPE_TAG] = tag;
+                record[GlobalVar.UTC_TIME_TAG] = dateTime;
+                record[typeKey] = typeName;
+                stamp?.Invoke(record);
+                events.Add(record);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Data holds, under an event type's name, the list of events of that type.
+    /// </summary>
+    class VCAEvent : VCAData
+    {
+        public VCAEvent(string dateTime) : base(dateTime)
+        {
+        }
+
+        public override bool Parse(Dictionary<string, object> vca, ref List<Dictionary<string, object>> events)
+        {
+            var data = VCARule.Payload(vca, GlobalVar.DATA_TAG);
+            if (data == null) return false;
+            foreach (var eventType in new[] { GlobalVar.CELL_MOTION_INFO_TAG, GlobalVar.BEHAVIOR_ALARM_INFO_TAG })
+            {
+                VCARule.AddRecords(data, eventType, GlobalVar.TYPE_EVENT, GlobalVar.EVENT_TYPE_TAG, _dateTime, events, null);
+            }
+            return true;
+        }
+    }
+
 }

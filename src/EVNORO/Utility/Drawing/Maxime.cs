@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using EVNORO.Utility.Helper;
 using EnhancerLib;
-using EnhancerLib.Shapes;
+using static EnhancerLib.Shapes;
 
 namespace EVNORO.Utility.Drawing {
     internal class Maxime{
@@ -20,6 +20,7 @@ namespace EVNORO.Utility.Drawing {
         // For VCA metadata shape
         List<BoundingBox3D> m_boundingBox3DShapes = new List<BoundingBox3D>();
         List<Face> m_faceShapes = new List<Face>();
+        List<BoundingBox> m_vehicleShapes = new List<BoundingBox>();
         CellMotion m_cellMotionShapes = new CellMotion();
 
         // Parameters for checking repaint flags
@@ -28,6 +29,7 @@ namespace EVNORO.Utility.Drawing {
         bool m_bMetaDataChanged;
         bool m_bEventChanged;
         bool m_bVCAOptionChanged;
+        bool m_bMetaDataCompleted = true;
         Hagrid m_previousRubeusRule;
         Hagrid m_previousRubeusProject;
 
@@ -55,6 +57,14 @@ namespace EVNORO.Utility.Drawing {
             set { m_bMetaDataChanged = value; }
         }
 
+        /// <summary>
+        /// False while a metadata frame is being turned into shapes.
+        /// </summary>
+        public bool IsMetaDataCompleted
+        {
+            get { return m_bMetaDataCompleted; }
+        }
+
         public bool VCAOptionChanged
         {
             get { return m_bVCAOptionChanged; }
@@ -74,6 +84,7 @@ namespace EVNORO.Utility.Drawing {
         // For VCA metadata shape
         public List<BoundingBox3D> BoundingBox3DShapes { get { return m_boundingBox3DShapes; } }
         public List<Face> FaceShapes { get { return m_faceShapes; } }
+        public List<BoundingBox> VehicleShapes { get { return m_vehicleShapes; } }
         public CellMotion CellMotionShapes { get { return m_cellMotionShapes; } }
 
 
@@ -237,10 +248,12 @@ namespace EVNORO.Utility.Drawing {
         private void ProcMetaData(VcaData vcaData)
         {
             MetaData metadata = (MetaData)vcaData;
+            m_bMetaDataCompleted = false;
             // Bounding boxes are built against the current project, so a project entry that comes
             // earlier in the same packet is applied first.
             UpdateMetataBoundingBox3DShapes(m_project, metadata.frame.objects);
             UpdateMetataCellMotionShapes(metadata.frame.cellMotion);
+            m_bMetaDataCompleted = true;
         }
 
         private void ProcEvent(VcaData vcaData)
@@ -586,12 +599,28 @@ namespace EVNORO.Utility.Drawing {
             // from a frame therefore disappears at once.
             m_boundingBox3DShapes.Clear();
             m_faceShapes.Clear();
+            m_vehicleShapes.Clear();
 
             //If project is null meaning no any rule set
             if (project == null) return;
 
             foreach (var item in metadataObjects)
             {
+                // Vehicles are drawn as plain 2D boxes from their corner points.
+                if (item.type == MetadataObjectType.Vehicles)
+                {
+                    var vehicle = new BoundingBox2DBuilder();
+                    if (item.pos2Ds.Count > 2)
+                    {
+                        vehicle.Rectangle = new System.Windows.Rect(item.pos2Ds[0], item.pos2Ds[2]);
+                    }
+                    if (vehicle.Build())
+                    {
+                        m_vehicleShapes.Add(new BoundingBox { ID = item.id, Left = vehicle.Left, Top = vehicle.Top, Right = vehicle.Right, Bottom = vehicle.Bottom });
+                    }
+                    continue;
+                }
+
                 var box = new BoundingBox3DBuilder()
                 {
                     JSON = project.JSON,
@@ -608,7 +637,7 @@ namespace EVNORO.Utility.Drawing {
                 {
                     var look = new BoundingBox3D();
                     look.ID = box.ID;
-                    look.Origin = box.origin;
+                    look.Origin = box.Origin;
                     look.Peak = box.Peak;
                     look.Height = box.Height;
                     look.Speed = box.Speed;
@@ -660,6 +689,7 @@ namespace EVNORO.Utility.Drawing {
         {
             m_boundingBox3DShapes.Clear();
             m_faceShapes.Clear();
+            m_vehicleShapes.Clear();
             // A new CellMotion object replaces the old one, so anyone still holding the previous
             // CellMotionShapes reference keeps its stale cells.
             m_cellMotionShapes = new CellMotion();

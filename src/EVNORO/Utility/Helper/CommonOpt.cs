@@ -113,7 +113,8 @@ namespace EVNORO.Utility.Helper
   {
     Invalid = 0,
     Human = 1,
-    Face = 2
+    Face = 2,
+    Vehicles = 3
   }
 
   /// <summary>

@@ -4,20 +4,6 @@ using System.Text;
 
 namespace EVNORO.Utility.Helper
 {
-    public enum CellMotionStatus
-    {
-        Invalid,
-        Normal,
-        Trigger
-    };
-
-    public enum TriggerType
-    {
-        Invalid,
-        Human,
-        Motion
-    }
-
     /// <summary>
     /// Built only through Create, which fills every field from one event dictionary.
     /// </summary>

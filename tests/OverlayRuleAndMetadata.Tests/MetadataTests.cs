@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Text;
+using EnhancerLib;
+using EVNORO.Utility.Drawing;
+using EVNORO.Utility.Helper;
+using Xunit;
+
+namespace OverlayRuleAndMetadata.Tests
+{
+    public class MetadataTests
+    {
+        /// <summary>
+        /// A record as the camera sends it: JSON (with ' for ") in base64 inside metadata XML.
+        /// </summary>
+        internal static string Xml(string json, string utcTime = "2026-12-13T10:00:00.000Z")
+        {
+            return "<tt:MetadataStream xmlns:tt=\"http://www.onvif.org/ver10/schema\"><tt:VideoAnalytics><tt:Frame UtcTime=\"" + utcTime
+                + "\"><tt:Extension><MetaData>" + Convert.ToBase64String(Encoding.UTF8.GetBytes(json.Replace('\'', '"')))
+                + "</MetaData></tt:Extension></tt:Frame></tt:VideoAnalytics></tt:MetadataStream>";
+        }
+
+        internal const string Rules = "{'Tag':'Rule','Data':{'IsScheduled':false,'Roi':{"
+            + "'LineCrossingDetection':[{'RuleName':'Door','Direction':'In','Line':[[{'X':100,'Y':100},{'X':500,'Y':120},{'X':900,'Y':100}]]}],"
+            + "'IntrusionDetection':[{'RuleName':'Yard','Field':[[{'X':0,'Y':0},{'X':1000,'Y':0},{'X':1000,'Y':1000}]]}],"
+            + "'ExclusiveArea':[{'Field':[[{'X':10,'Y':10},{'X':20,'Y':10},{'X':20,'Y':20}]]}],"
+            + "'MotionDetection':[{'RuleName':'Motion1','Id':1,'PolygonStd':[{'X':0,'Y':0},{'X':50,'Y':0},{'X':50,'Y':50}]}]}}}";
+
+        internal const string ProjectRecord = "{'Tag':'Project','CamHeight':3000,'IsFishEye':false,'ModuleName':'People3D','ORGWidth':1920,"
+            + "'ORGHeight':1080,'RollAngle':0,'TiltAngle':45,'ZoomPos':1,'M1':[[1,0,0],[0,1,0],[0,0,1]],'D1':[0,0,0,0]}";
+
+        internal const string Frame = "{'Tag':'MetaData','Frame':{'UtcTime':'2026-12-13T10:00:00.000Z',"
+            + "'CellMotion':{'ActiveCells':'00ff00','Layout':{'Width':16,'Height':12}},'Objects':["
+            + "{'Id':1,'Type':'Human','Centroid':{'X':5000,'Y':6000,'Z':0},'Origin':{'X':4000,'Y':6000},'Height':1700,'SpeedLevel':2,'RuleAttributes':{'Yard':3}},"
+            + "{'Id':2,'Type':'Face','Face':{'Rectangle':{'X':10,'Y':20,'Width':30,'Height':40}}},"
+            + "{'Id':3,'Type':'Vehicles','Pos2Ds':[{'X':100,'Y':200},{'X':300,'Y':200},{'X':300,'Y':400},{'X':100,'Y':400}]}]}}";
+
+        internal const string Alarm = "{'Tag':'Event','Data':{'BehaviorAlarmInfo':[{'RuleName':'Door','RuleType':'LineCrossingDetection','EdgeEvent':'Rising'}]}}";
+
+        private static Maxime NewMaxime()
+        {
+            var maxime = new Maxime { Libvca = new LibvcaWrapper() };
+            maxime.ResetParameters();
+            return maxime;
+        }
+
+        [Fact]
+        public void PacketsBecomeRuleObjectAndCellMotionShapes()
+        {
+            var maxime = NewMaxime();
+            maxime.ParseVCARuleXML(Xml(Rules));
+            Assert.True(maxime.ParseMetadataXML(Xml(ProjectRecord)));
+            Assert.True(maxime.ParseMetadataXML(Xml(Frame)));
+
+            var line = Assert.Single(maxime.LineDetectionShapes);
+            Assert.Equal("Door", line.Name);
+            Assert.Equal(new PointF(500, 120), line.Points[1]);
+            Assert.Equal(new[] { "Yard", "Motion1" }, maxime.FieldDetectionShapes.Select(f => f.Name));
+            Assert.Equal(3, Assert.Single(maxime.ExclusiveAreaShapes).Points.Count);
+
+            var person = Assert.Single(maxime.BoundingBox3DShapes);
+            Assert.Equal(8, person.Points.Count);
+            Assert.Equal(new PointF(5000, 6000 - 1700), person.Peak);
+            Assert.Equal(new PointF(4000, 6000), person.Origin);
+            Assert.Equal(new[] { 3 }, person.Durations);
+            Assert.Equal(2, person.Speed);
+            var face = Assert.Single(maxime.FaceShapes);
+            Assert.Equal(new[] { 10f, 20f, 30f, 40f }, new[] { face.X, face.Y, face.Width, face.Height });
+            var vehicle = Assert.Single(maxime.VehicleShapes);
+            Assert.Equal(new[] { 100f, 200f, 300f, 400f }, new[] { vehicle.Left, vehicle.Top, vehicle.Right, vehicle.Bottom });
+            Assert.Equal("00ff00", maxime.CellMotionShapes.ActiveCells);
+            Assert.Equal(new Size(16, 12), maxime.CellMotionShapes.Layout);
+
+            maxime.ClearMetadataShapes();
+            Assert.Empty(maxime.VehicleShapes);
+        }
+
+        [Fact]
+        public void PersonGetsNoBoxWithoutProject()
+        {
+            var maxime = NewMaxime();
+            Assert.True(maxime.ParseMetadataXML(Xml(Frame)));
+            Assert.Empty(maxime.BoundingBox3DShapes);
+            Assert.Single(maxime.FaceShapes);
+        }
+
+        [Fact]
+        public void EventsTriggerTheRuleOfTheSameName()
+        {
+            var maxime = NewMaxime();
+            maxime.ParseVCARuleXML(Xml(Rules));
+            Assert.True(maxime.ParseMetadataXML(Xml(Alarm)));
+            Assert.True(maxime.LineDetectionShapes[0].Triggered);
+            Assert.All(maxime.FieldDetectionShapes, f => Assert.False(f.Triggered));
+
+            maxime.ParseMetadataXML(Xml("{'Tag':'Event','Data':{'CellMotionInfo':[{'Name':'Motion1','Status':1,'IsScheduled':false}]}}"));
+            Assert.True(maxime.FieldDetectionShapes.Single(f => f.Name == "Motion1").Triggered);
+            Assert.False(maxime.FieldDetectionShapes.Single(f => f.Name == "Yard").Triggered);
+        }
+
+        [Fact]
+        public void OnlyAChangedRulePacketReplacesTheRules()
+        {
+            var maxime = NewMaxime();
+            Assert.True(maxime.ParseMetadataXML(Xml(Rules)));
+            maxime.RuleChanged = false;
+            Assert.False(maxime.ParseMetadataXML(Xml(Rules)));
+            Assert.False(maxime.RuleChanged);
+
+            Assert.True(maxime.ParseMetadataXML(Xml(Rules.Replace("'Door'", "'Gate'"))));
+            Assert.Equal("Gate", Assert.Single(maxime.LineDetectionShapes).Name);
+            Assert.Equal(Xml(Rules.Replace("'Door'", "'Gate'")), maxime.VCARuleXml);
+        }
+
+        [Fact]
+        public void ScheduledRulesAreReadFromScheduledRoiAndDrawNoMotionField()
+        {
+            var packet = Xml("{'Tag':'Rule','Data':{'IsScheduled':true,'Roi':{},'ScheduledRoi':{"
+                + "'MotionDetection':[{'RuleName':'Night','PolygonStd':[{'X':0,'Y':0},{'X':50,'Y':0},{'X':50,'Y':50}]}]}}}");
+            var rule = (RuleMotionDetection)Assert.Single(new Hagrid(packet).Events);
+            Assert.True(rule.isScheduled);
+            Assert.Equal("Night", rule.ruleName);
+
+            var maxime = NewMaxime();
+            maxime.ParseVCARuleXML(packet);
+            Assert.Empty(maxime.FieldDetectionShapes);
+        }
+
+        [Fact]
+        public void DisplayOptionsConvertBothWays()
+        {
+            var maxime = NewMaxime();
+            Assert.Equal("1111001111", maxime.ConvertVCAOptionToString());
+            maxime.ConvertStringToVCAOption("1010101010");
+            Assert.Equal("1010101010", maxime.ConvertVCAOptionToString());
+            Assert.False(maxime.ConvertVCAOptionToDict()["ShowRule"]);
+            Assert.True(maxime.ConvertVCAOptionToDict()["ShowObjectSpeed"]);
+
+            maxime.ConvertDictToVCAOption(new Dictionary<string, bool> { { "ShowRule", true }, { "ShowCellMotion", true }, { "Enable", false } });
+            Assert.Equal("1110101011", maxime.ConvertVCAOptionToString());
+
+            maxime.ConvertStringToVCAOption("101");
+            Assert.Equal("1111001111", maxime.ConvertVCAOptionToString());
+        }
+
+        [Theory]
+        [InlineData("<tt:Frame")]
+        [InlineData("<tt:Frame xmlns:tt=\"x\" UtcTime=\"2026-12-13T10:00:00Z\"><MetaData>not base64!</MetaData></tt:Frame>")]
+        [InlineData("<tt:Frame xmlns:tt=\"x\"><MetaData>eyJUYWciOiJNZXRhRGF0YSJ9</MetaData></tt:Frame>")]
+        public void MalformedRecordsGiveNoRecords(string xml)
+        {
+            Assert.False(new Hagrid(xml).IsValid());
+            Assert.False(new Hagrid(Xml("{'Tag':'Unknown'}")).IsValid());
+        }
+    }
+}
