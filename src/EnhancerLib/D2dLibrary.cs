@@ -194,6 +194,24 @@ namespace EnhancerLib
         VPIXELFORMAT_RGBA = 0x00000001, // <*VPicture.Buffer is RGBA format.
     };
 
+    /// <summary>
+    /// Plane indexes of a YV12 picture.
+    /// </summary>
+    public enum EnumYV12PictureID
+    {
+        YV12PictureIDY = 0,
+        YV12PictureIDU = 1,
+        YV12PictureIDV = 2,
+    };
+
+    /// <summary>
+    /// How a plane is copied: EvenOdd copies every row.
+    /// </summary>
+    public enum EnumRendererInterlacedOption : uint
+    {
+        RendererInterlacedOptionEvenOdd = 0,
+    };
+
     public enum RendererVTextColor : uint
     {
         VOUTTEXTCOLOR_ANTIQUEWHITE = 0x00000000,

@@ -1,6 +1,7 @@
 using System;
 using VideoOS.Platform.Data;
-using MELTALIX.Enhancer.XMLParser;
+using System.Linq;
+using EVNORO.Utility.Helper;
 
 namespace OverlayRuleAndMetadata.Background
 {
@@ -73,8 +74,8 @@ namespace OverlayRuleAndMetadata.Background
         }
 
         /// <summary>
-        /// Only parsed event XML that carries all-variables or all-grouped JSON counts as a frame
-        /// record; an empty metadata string is rejected before parsing.
+        /// Only a record that Hagrid parses into a MetaData (frame) record counts as a frame record;
+        /// an empty metadata string is rejected before parsing.
         /// </summary>
         private static bool IsFrameBaseMetadata(MetadataPlaybackData meta)
         {
@@ -83,11 +84,7 @@ namespace OverlayRuleAndMetadata.Background
             {
                 return false;
             }
-            var data = XMLParser.Parse(xmlString);
-            return data != null
-                && data.XMLType == XMLType.Event
-                && (data.JsonRawDataTag == MetaDataJsonTag.AllVariables
-                    || data.JsonRawDataTag == MetaDataJsonTag.AllGrouped);
+            return new Hagrid(xmlString).Events.Any(data => data.Type == ContentType.MetaData);
         }
     }
 }

@@ -3,9 +3,10 @@ using VideoOS.Platform.Client;
 using System.Collections.Generic;
 using System.Windows.Shapes;
 using System.Windows;
-using MELTALIX.Enhancer.DllLoader;
+using LibvcaWrapper = EnhancerLib.LibvcaWrapper;
+using LibvcaPoint2I = EnhancerLib.LibvcaPoint2I;
 using MELTALIX.Enhancer.Config;
-using MELTALIX.Enhancer.XMLParser;
+using EVNORO.Utility.Helper;
 using System.Threading.Tasks;
 using System.Threading;
 using VideoOS.Platform.Metadata;
@@ -108,7 +109,7 @@ namespace OverlayRuleAndMetadata.Background
         /// The stored project decides later whether humans are drawn as 3D boxes (project JSON
         /// present) or as 2D rectangles.
         /// </summary>
-        private void ProcProject(VCAContent vcaData)
+        private void ProcProject(VcaData vcaData)
         {
             _project = (Project)vcaData;
         }
@@ -117,17 +118,17 @@ namespace OverlayRuleAndMetadata.Background
         /// The clear timer is stopped before drawing and restarted after, so the 1.5 second
         /// countdown always starts from the latest frame.
         /// </summary>
-        private void ProcMetaData(VCAContent vcaData)
+        private void ProcMetaData(VcaData vcaData)
         {
             StopMetadataLiveClearTimer();
             var metadata = (MetaData)vcaData;
-            UpdateMetadataObjectBuilders(metadata.Frame.Objects);
+            UpdateMetadataObjectBuilders(metadata.frame.objects);
             DrawMetadataObjectShapes();
             StartMetadataLiveClearTimer();
             SetPlaybackMetadataDateTime();
         }
 
-        private void Proc(VCAContent vcaData)
+        private void Proc(VcaData vcaData)
         {
             if (vcaData == null)
             {
@@ -345,7 +346,7 @@ namespace OverlayRuleAndMetadata.Background
             _vehicle2DBuilders.Clear();
             foreach (var metadataObject in metadataObjects)
             {
-                if (metadataObject.Type == MetaDataObjectType.Human)
+                if (metadataObject.type == MetadataObjectType.Human)
                 {
                     if (string.IsNullOrEmpty(_project.JSON))
                     {
@@ -353,7 +354,7 @@ namespace OverlayRuleAndMetadata.Background
                         {
                             DisplaySize = AddOn.PaintSize,
                             DisplayColor = Color.FromRgb(102, 204, 153),
-                            Rectangle = new Rect(metadataObject.Pos2Ds[0], metadataObject.Pos2Ds[2]),
+                            Rectangle = new Rect(metadataObject.pos2Ds[0], metadataObject.pos2Ds[2]),
                         });
                     }
                     else
@@ -364,22 +365,22 @@ namespace OverlayRuleAndMetadata.Background
                             DisplayColor = Color.FromRgb(102, 204, 153),
                             JSON = _project.JSON,
                             Libvca = _libvca,
-                            ID = metadataObject.Id,
-                            Centroid = metadataObject.Centroid,
-                            Height = metadataObject.Height,
-                            Speed = metadataObject.SpeedLevel ?? -1,
-                            Attributes = metadataObject.RuleAttributes,
-                            Origin = metadataObject.Origin,
+                            ID = metadataObject.id,
+                            Centroid = metadataObject.centroid,
+                            Height = metadataObject.height,
+                            Speed = metadataObject.speedLevel ?? -1,
+                            Attributes = metadataObject.ruleAttributes,
+                            Origin = metadataObject.origin,
                         });
                     }
                 }
-                else if (metadataObject.Type == MetaDataObjectType.Vehicles)
+                else if (metadataObject.type == MetadataObjectType.Vehicles)
                 {
                     _vehicle2DBuilders.Add(new BoundingBox2DBuilder
                     {
                         DisplaySize = AddOn.PaintSize,
                         DisplayColor = Color.FromRgb(255, 0, 255),
-                        Rectangle = new Rect(metadataObject.Pos2Ds[0], metadataObject.Pos2Ds[2])
+                        Rectangle = new Rect(metadataObject.pos2Ds[0], metadataObject.pos2Ds[2])
                     });
                 }
             }

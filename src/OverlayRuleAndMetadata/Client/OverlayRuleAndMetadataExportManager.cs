@@ -1,7 +1,6 @@
 using System;
 using VideoOS.Platform;
 using VideoOS.Platform.Client;
-using VideoOS.Platform.Util;
 using System.Windows.Forms;
 using OverlayRuleAndMetadata;
 

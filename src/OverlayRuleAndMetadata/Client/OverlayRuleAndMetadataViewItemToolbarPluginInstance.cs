@@ -333,6 +333,7 @@ namespace OverlayRuleAndMetadata.Client
                 ShowInTaskbar = false
             };
             _vcaDisplaySettingsForm.FormClosing += VCADisplaySettings_FormClosing;
+            _vcaDisplaySettingsForm.Deactivate += VCADisplaySettings_FormDeactivate;
 
             // Form-sized transparent label sent behind the check boxes in the form.
             _label = new Label

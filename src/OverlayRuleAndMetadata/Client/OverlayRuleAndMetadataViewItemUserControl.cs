@@ -13,17 +13,16 @@ using VideoOS.Platform.Data;
 using VideoOS.Platform.Live;
 using VideoOS.Platform.Messaging;
 using VideoOS.Platform.Metadata;
-using VideoOS.Platform.Util;
-using VIVOTEK.Enhancer.DllLoader;
-using VIVOTEK.Enhancer.Shapes;
-using VIVOTEK.MIP.Utils.Metadata;
+using EnhancerLib;
+using EVNORO.Utility.Drawing;
+using MELTALIX.MIP.Utils.Metadata;
 using Message = VideoOS.Platform.Messaging.Message;
 
 namespace OverlayRuleAndMetadata.Client
 {
     public partial class OverlayRuleAndMetadataViewItemUserControl : ViewItemUserControl
     {
-        private System.Collections.IContainer components;
+        private System.ComponentModel.IContainer components;
         private Panel panel;
         #region Private Fields
 
@@ -54,7 +53,7 @@ namespace OverlayRuleAndMetadata.Client
         private Maxime m_maxime = new Maxime();
         private MManager m_mmanager = null;
         private Renderer m_renderer = null;
-        private RendererOption m_rrOption = null;
+        private RendererOption m_rrOption;
 
         #endregion Renderer
 
@@ -1136,8 +1135,8 @@ namespace OverlayRuleAndMetadata.Client
             // before disposing it.
             m_mmanager = new MManager();
 
-            // Initiate the class Renderer with parent form and specify if internal buffer management
-            m_renderer = new Renderer(ctrl, true);
+            // Initiate the class Renderer with parent form
+            m_renderer = new Renderer(ctrl);
 
             // This sizes the output picture to the panel before the first frame.
             Renderer_SetOutputOptions(ctrl);
@@ -1211,7 +1210,7 @@ namespace OverlayRuleAndMetadata.Client
         {
             try
             {
-                if (m_rrOption.InVPicture.Format == (uint)EnumRendererBufferFormat.RendererBufferFormatYV12)
+                if (m_rrOption.InVPicture.Format == (uint)RendererVPixelFormat.VPIXELFORMAT_YV12)
                 {
                     // Frames are copied only after SetInVPictureHeader has set the YV12 format.
                     // Before the first header nothing is copied.
@@ -1267,7 +1266,7 @@ namespace OverlayRuleAndMetadata.Client
 
         private void AllocateInternalBuffers()
         {
-            if (m_rrOption.InVPicture.Format == (uint)EnumRendererBufferFormat.RendererBufferFormatYV12)
+            if (m_rrOption.InVPicture.Format == (uint)RendererVPixelFormat.VPIXELFORMAT_YV12)
             {
                 lock (m_lock)
                 {
@@ -1281,10 +1280,10 @@ namespace OverlayRuleAndMetadata.Client
             m_rrOption.InVPicture.Width = (uint)inputWidth;
             m_rrOption.InVPicture.Height = (uint)inputHeight;
             m_rrOption.InVPicture.Stride = (uint)inputStride;
-            m_rrOption.InVPicture.Format = (uint)EnumRendererBufferFormat.RendererBufferFormatYV12;
+            m_rrOption.InVPicture.Format = (uint)RendererVPixelFormat.VPIXELFORMAT_YV12;
             // Flags is overwritten, so this SetOption call applies only the input picture header.
             // The buffer pointer is applied separately by SetInVPictureBuffer.
-            m_rrOption.Flags = (uint)EnumRendererOptionMask.RendererOptionMaskInVPicture;
+            m_rrOption.Flags = (uint)RendererOptionFlag.OPTION_INPICTUREHEADER;
 
             RendererSetOptionSafe();
         }
@@ -1298,7 +1297,7 @@ namespace OverlayRuleAndMetadata.Client
                 if (buffer != m_rrOption.InVPicture.Buffer)
                 {
                     m_rrOption.InVPicture.Buffer = buffer;
-                    m_rrOption.Flags = (uint)EnumRendererOptionMask.RendererOptionMaskInVPictureData;
+                    m_rrOption.Flags = (uint)RendererOptionFlag.OPTION_INPICTUREBUFFER;
 
                     RendererSetOptionSafe();
                 }
@@ -1402,7 +1401,7 @@ namespace OverlayRuleAndMetadata.Client
                     m_rrOption.OutVPicture.Width = (uint)width;
                     m_rrOption.OutVPicture.Height = (uint)height;
                     m_rrOption.OutVPicture.Stride = (uint)width;
-                    m_rrOption.OutVPicture.Format = (uint)EnumRendererBufferFormat.RendererBufferFormatYV12;
+                    m_rrOption.OutVPicture.Format = (uint)RendererVPixelFormat.VPIXELFORMAT_YV12;
 
                     ReallocOutputBuffer();
 
@@ -1412,9 +1411,9 @@ namespace OverlayRuleAndMetadata.Client
                     // Flags is assigned rather than combined with earlier values. This SetOption
                     // call therefore applies exactly the output header, the output data and the
                     // ROI.
-                    m_rrOption.Flags = (uint)(EnumRendererOptionMask.RendererOptionMaskOutVPicture
-                        | EnumRendererOptionMask.RendererOptionMaskOutVPictureData
-                        | EnumRendererOptionMask.RendererOptionMaskOutRoi);
+                    m_rrOption.Flags = (uint)(RendererOptionFlag.OPTION_OUTPICTUREHEADER
+                        | RendererOptionFlag.OPTION_OUTPICTUREBUFFER
+                        | RendererOptionFlag.OPTION_OUTDISPLAYREGION);
 
                     m_renderer.SetOption(m_rrOption);
 
@@ -1442,7 +1441,7 @@ namespace OverlayRuleAndMetadata.Client
                 if (m_renderer != null)
                 {
                     string text = null;
-                    RendererVTextColor color = RendererVTextColor.RendererVTextColorNone;
+                    RendererVTextColor color = RendererVTextColor.VOUTTEXTCOLOR_ANTIQUEWHITE;
                     // Status text is shown only in live mode. Recording takes precedence over
                     // Live, and Live over Stopped. Any other combination of flags leaves no text.
                     if (Mode.ClientLive == EnvironmentManager.Instance.Mode)
@@ -1450,17 +1449,17 @@ namespace OverlayRuleAndMetadata.Client
                         if (m_tLiveStatus.bLiveStatusRec)
                         {
                             text = "Recording";
-                            color = RendererVTextColor.RendererVTextColorRec;
+                            color = RendererVTextColor.VOUTTEXTCOLOR_RED;
                         }
                         else if (m_tLiveStatus.bLiveStatusLiveFeed || m_tLiveStatus.bLiveStatusNone)
                         {
                             text = "Live";
-                            color = RendererVTextColor.RendererVTextColorLive;
+                            color = RendererVTextColor.VOUTTEXTCOLOR_GREEN;
                         }
                         else if (m_tLiveStatus.bLiveStatusOffline || m_tLiveStatus.bLiveStatusClientLive)
                         {
                             text = "Stopped";
-                            color = RendererVTextColor.RendererVTextColorOff;
+                            color = RendererVTextColor.VOUTTEXTCOLOR_YELLOW;
                         }
                     }
 
@@ -1548,13 +1547,13 @@ namespace OverlayRuleAndMetadata.Client
             }
         }
 
-        private void RendererSetVCAVehicleSafe(List<Shapes.Vehicle> shapes)
+        private void RendererSetVCAVehicleSafe(List<Shapes.BoundingBox> shapes)
         {
             lock (m_lock)
             {
                 if (m_renderer != null)
                 {
-                    ShapesConverter.ConvertVehicle(shapes, ref m_renderer);
+                    m_renderer.SetVCABoundingBox(ShapesConverter.ConvertBoundingBox(shapes));
                 }
             }
         }
@@ -1842,6 +1841,40 @@ namespace OverlayRuleAndMetadata.Client
             {
                 CheckLiveStatusFlags(e);
                 RendererSetLiveStatusTextSafe();
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        private void OnLiveContentEvent(Object sender, EventArgs e)
+        {
+            try
+            {
+                LiveContentEventArgs args = e as LiveContentEventArgs;
+                if (args != null && args.LiveContent != null)
+                {
+                    // A live frame is drawn as OnVideoPlaybackData draws a recorded one. The
+                    // content is this handler's to dispose.
+                    using (LiveSourceBitmapContent content = args.LiveContent)
+                    {
+                        int nWidth = content.GetPlaneWidth(0);
+                        int nHeight = content.GetPlaneHeight(0);
+                        int nStride = content.GetPlaneStride(0);
+                        if (nWidth != 0 && nHeight != 0 && nStride != 0)
+                        {
+                            Renderer_SetInputOptions(nWidth, nHeight, nStride);
+                        }
+
+                        Renderer_CopyContentBuffer(content.GetPlanePointer(0), content.GetPlanePointer(1), content.GetPlanePointer(2)
+                            , content.GetPlaneStride(0), content.GetPlaneStride(1), content.GetPlaneStride(2));
+
+                        if (_isWindowMinimized == false)
+                        {
+                            Renderer_OneFrame();
+                        }
+                    }
+                }
             }
             catch (Exception)
             {
