@@ -155,7 +155,7 @@ int EVNORORenderVCA_SetFieldDetection(Vca *v, uint32_t count, const VCAField *fi
 
 static int polygons(const char *what, uint32_t count, const VCAPolygon *p)
 {
-    printf("vca: %s %u", what, count);
+    printf("%s %u", what, count);
     for (uint32_t i = 0; i < count; i++) { printf("; "); points(p[i].points, p[i].count); }
     return done();
 }
@@ -164,15 +164,15 @@ int EVNORORenderVCA_SetFieldDetectionObjects(Vca *v, uint32_t field, uint32_t co
 {
     if (!v) return -1;
     (void)v;
-    printf("vca: field %u ", field);
-    return polygons("objects", count, objects);
+    printf("vca: field %u", field);
+    return polygons(" objects", count, objects);
 }
 
 int EVNORORenderVCA_SetExclusiveArea(Vca *v, uint32_t count, const VCAPolygon *areas)
 {
     if (!v) return -1;
     v->areas = count;
-    return polygons("exclusive areas", count, areas);
+    return polygons("vca: exclusive areas", count, areas);
 }
 
 int EVNORORenderVCA_SetBoundingBox(Vca *v, uint32_t count, const VCABox *boxes)

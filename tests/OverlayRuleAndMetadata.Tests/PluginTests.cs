@@ -32,6 +32,7 @@ namespace OverlayRuleAndMetadata.Tests
         public static readonly Item Hardware = NewItem(Kind.Hardware, Guid.Empty, "Hardware");
         public static readonly Item Camera = NewItem(Kind.Camera, Hardware.FQID.ObjectId, "Entrance");
         public static readonly Item Metadata = NewItem(Kind.Metadata, Hardware.FQID.ObjectId, "Entrance metadata");
+        public static readonly Item Lobby = NewItem(Kind.Camera, Hardware.FQID.ObjectId, "Lobby");
         public static readonly Item View = NewItem(Kind.View, Guid.Empty, "View");
         public static readonly Item Window = NewItem(Kind.Window, Guid.Empty, "Main window");
         public static readonly List<Message> Posted = new List<Message>();
@@ -43,6 +44,7 @@ namespace OverlayRuleAndMetadata.Tests
             Hardware.Properties["Model"] = "MELTALIX FD9391";
             var cameras = NewItem(Kind.Camera, Guid.Empty, "Cameras", FolderType.SystemDefined);
             cameras.AddChild(Camera);
+            cameras.AddChild(Lobby);
             Camera.AddRelated(Metadata);
             View.AddChild(new Item(new FQID(Server, View.FQID.ObjectId, "0", FolderType.No, Kind.View), "View item"));
             foreach (var item in new[] { site, Hardware, cameras, View, Window }) Configuration.Instance.AddItem(item);
@@ -157,24 +159,32 @@ namespace OverlayRuleAndMetadata.Tests
             var maxime = Site.Field<Maxime>(control, "m_maxime");
             Site.WaitUntil(() => maxime.ProjectChanged || maxime.VCAProjectXml != null);
 
-            // The person's click, while the dialog is up.
+            // The person's clicks, while the dialog is up: a box, then Enable off and on again.
+            var seen = new List<string>();
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
                 var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "VCA display settings");
                 if (form == null) return;
                 timer.Stop();
-                form.Controls.OfType<CheckBox>().Single(c => c.Text == "Show Tracking Position").Checked = true;
+                var boxes = form.Controls.OfType<CheckBox>().ToList();
+                var enable = boxes.Single(c => c.Text == "Enable");
+                boxes.Single(c => c.Text == "Show Tracking Position").Checked = true;
+                seen.Add(maxime.ConvertVCAOptionToString());
+                enable.Checked = false;
+                seen.Add(maxime.ConvertVCAOptionToString() + boxes.Count(c => c != enable && (c.Checked || c.Enabled)));
+                enable.Checked = true;
                 form.Hide();
             };
             timer.Start();
             toolbar.Activate();
-            Site.WaitUntil(() => maxime.VCAOption.ShowTrackingPosition == 1);
+            Site.WaitUntil(() => seen.Count == 2);
+            Assert.Equal(new[] { "1111101111", "10000000000" }, seen);
 
             control.Close();
             toolbar.Close();
             Assert.Equal(Site.Camera.FQID.ToXmlNode().OuterXml, manager.GetProperty(ClientControl.EmbeddedCameraFQIDProperty));
-            Assert.Equal("1111101111", manager.VCADisplayOption);
+            Assert.Equal("1111000011", manager.VCADisplayOption);
             Assert.Contains("MetaData", manager.VCARuleXml);
             Assert.NotNull(manager.VCAProjectXml);
 
@@ -187,7 +197,7 @@ namespace OverlayRuleAndMetadata.Tests
                 Assert.Equal(Site.Camera, restored.SelectedCamera);
                 var restoredMaxime = Site.Field<Maxime>(reopened, "m_maxime");
                 Assert.Equal("Door", restoredMaxime.LineDetectionShapes.Single().Name);
-                Assert.Equal("1111101111", restoredMaxime.ConvertVCAOptionToString());
+                Assert.Equal("1111000011", restoredMaxime.ConvertVCAOptionToString());
                 reopened.Close();
             }
             finally
@@ -217,6 +227,19 @@ namespace OverlayRuleAndMetadata.Tests
             var goTo = Site.PostedData<PlaybackCommandData>().Last();
             Assert.Equal("Goto", goTo.Command);
             Assert.Equal(Site.Start.AddMilliseconds(100), goTo.DateTime);
+            control.Close();
+        }
+
+        [Fact]
+        public void ChoosingAnotherCameraReopensTheViewItemOnIt()
+        {
+            var manager = Site.NewManager();
+            var control = Site.Open(manager);
+            int commands = Site.PostedData<DriverCommandData>().Count;
+            manager.SelectedCamera = Site.Lobby;
+            Site.WaitUntil(() => Site.Field<string>(control, "m_Info") == "Lobby");
+            Assert.Null(manager.RelatedMetadata);
+            Assert.Equal(commands + 1, Site.PostedData<DriverCommandData>().Count);
             control.Close();
         }
 
