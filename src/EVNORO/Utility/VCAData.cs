@@ -16,6 +16,27 @@ namespace EVNORO.Utility
         {
             _dateTime = dateTime;
         }
+
+        /// <summary>
+        /// Each dictionary in the list under typeName is stamped with the tag, this record's time
+        /// and the type, and handed on.
+        /// </summary>
+        protected void AddRecords(Dictionary<string, object> payload, string typeName, string tag, string typeKey,
+            List<Dictionary<string, object>> events, System.Action<Dictionary<string, object>> stamp)
+        {
+            object value;
+            if (!payload.TryGetValue(typeName, out value) || !(value is System.Collections.IList)) return;
+            foreach (var item in (System.Collections.IList)value)
+            {
+                var record = item as Dictionary<string, object>;
+                if (record == null) continue;
+                record[GlobalVar.JSON_TYPE_TAG] = tag;
+                record[GlobalVar.UTC_TIME_TAG] = _dateTime;
+                record[typeKey] = typeName;
+                stamp?.Invoke(record);
+                events.Add(record);
+            }
+        }
     }
 
     class VCAMetaData : VCAData
@@ -70,45 +91,17 @@ namespace EVNORO.Utility
 
         public override bool Parse(Dictionary<string, object> vca, ref List<Dictionary<string, object>> events)
         {
-            var data = Payload(vca, GlobalVar.DATA_TAG);
+            var data = Helper.Utility.GetDictionary(GlobalVar.DATA_TAG, vca);
             if (data == null) return false;
-            object scheduled;
-            bool isScheduled = data.TryGetValue(GlobalVar.IS_SCHEDULED_TAG, out scheduled) && scheduled is bool && (bool)scheduled;
-            var roi = Payload(data, isScheduled ? GlobalVar.RULE_OF_SCHEDULE_MODE_TAG : GlobalVar.RULE_OF_MAIN_MODE_TAG);
+            bool isScheduled = Helper.Utility.GetBool(GlobalVar.IS_SCHEDULED_TAG, data);
+            var roi = Helper.Utility.GetDictionary(isScheduled ? GlobalVar.RULE_OF_SCHEDULE_MODE_TAG : GlobalVar.RULE_OF_MAIN_MODE_TAG, data);
             if (roi == null) return false;
             foreach (var ruleType in RuleTypes)
             {
-                AddRecords(roi, ruleType, GlobalVar.TYPE_RULE, GlobalVar.RULE_TYPE_TAG, _dateTime, events,
+                AddRecords(roi, ruleType, GlobalVar.TYPE_RULE, GlobalVar.RULE_TYPE_TAG, events,
                     rule => rule[GlobalVar.IS_SCHEDULED_TAG] = isScheduled);
             }
             return true;
-        }
-
-        internal static Dictionary<string, object> Payload(Dictionary<string, object> dict, string key)
-        {
-            object value;
-            return dict.TryGetValue(key, out value) ? value as Dictionary<string, object> : null;
-        }
-
-        /// <summary>
-        /// Each dictionary in the list under typeName is stamped with the tag, time and type and
-        /// handed on.
-        /// </summary>
-        internal static void AddRecords(Dictionary<string, object> payload, string typeName, string tag, string typeKey,
-            string dateTime, List<Dictionary<string, object>> events, System.Action<Dictionary<string, object>> stamp)
-        {
-            object value;
-            if (!payload.TryGetValue(typeName, out value) || !(value is System.Collections.IList)) return;
-            foreach (var item in (System.Collections.IList)value)
-            {
-                var record = item as Dictionary<string, object>;
-                if (record == null) continue;
-                record[GlobalVar.JSON_TYPE_TAG] = tag;
-                record[GlobalVar.UTC_TIME_TAG] = dateTime;
-                record[typeKey] = typeName;
-                stamp?.Invoke(record);
-                events.Add(record);
-            }
         }
     }
 
@@ -123,11 +116,11 @@ namespace EVNORO.Utility
 
         public override bool Parse(Dictionary<string, object> vca, ref List<Dictionary<string, object>> events)
         {
-            var data = VCARule.Payload(vca, GlobalVar.DATA_TAG);
+            var data = Helper.Utility.GetDictionary(GlobalVar.DATA_TAG, vca);
             if (data == null) return false;
             foreach (var eventType in new[] { GlobalVar.CELL_MOTION_INFO_TAG, GlobalVar.BEHAVIOR_ALARM_INFO_TAG })
             {
-                VCARule.AddRecords(data, eventType, GlobalVar.TYPE_EVENT, GlobalVar.EVENT_TYPE_TAG, _dateTime, events, null);
+                AddRecords(data, eventType, GlobalVar.TYPE_EVENT, GlobalVar.EVENT_TYPE_TAG, events, null);
             }
             return true;
         }

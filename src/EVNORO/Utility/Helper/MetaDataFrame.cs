@@ -30,11 +30,10 @@ namespace EVNORO.Utility.Helper
         /// </summary>
         public static MetaDataCellMotion Create(Dictionary<string, object> frame)
         {
-            object value;
-            var dict = frame.TryGetValue("CellMotion", out value) ? value as Dictionary<string, object> : null;
+            var dict = Utility.GetDictionary("CellMotion", frame);
             if (dict == null) return null;
             var cellMotion = new MetaDataCellMotion { activeCells = Utility.GetString("ActiveCells", dict) ?? "" };
-            var layout = dict.TryGetValue("Layout", out value) ? value as Dictionary<string, object> : null;
+            var layout = Utility.GetDictionary("Layout", dict);
             cellMotion.layout = layout == null ? new System.Drawing.Size(160, 160)
                 : new System.Drawing.Size(Utility.GetInteger("Width", layout), Utility.GetInteger("Height", layout));
             return cellMotion;
@@ -82,25 +81,25 @@ namespace EVNORO.Utility.Helper
                 };
                 Enum.TryParse(Utility.GetString("Type", dict), out obj.type);
                 if (dict.ContainsKey("SpeedLevel")) obj.speedLevel = Utility.GetInteger("SpeedLevel", dict);
-                var point = GetDict(dict, "Centroid");
+                var point = Utility.GetDictionary("Centroid", dict);
                 if (point != null)
                 {
                     obj.centroid.x = Utility.GetInteger("X", point);
                     obj.centroid.y = Utility.GetInteger("Y", point);
                     obj.centroid.z = Utility.GetInteger("Z", point);
                 }
-                point = GetDict(dict, "Origin");
+                point = Utility.GetDictionary("Origin", dict);
                 if (point != null)
                 {
                     obj.origin = new PointF(Utility.GetInteger("X", point), Utility.GetInteger("Y", point));
                 }
-                var attributes = GetDict(dict, "RuleAttributes");
+                var attributes = Utility.GetDictionary("RuleAttributes", dict);
                 if (attributes != null)
                 {
                     foreach (var attribute in attributes.Keys) obj.ruleAttributes[attribute] = Utility.GetInteger(attribute, attributes);
                 }
-                var face = GetDict(dict, "Face");
-                var rect = face == null ? null : GetDict(face, "Rectangle");
+                var face = Utility.GetDictionary("Face", dict);
+                var rect = face == null ? null : Utility.GetDictionary("Rectangle", face);
                 if (rect != null)
                 {
                     obj.face = new MetaDataFace
@@ -112,12 +111,6 @@ namespace EVNORO.Utility.Helper
                 objects.Add(obj);
             }
             return objects;
-        }
-
-        private static Dictionary<string, object> GetDict(Dictionary<string, object> dict, string key)
-        {
-            object value;
-            return dict.TryGetValue(key, out value) ? value as Dictionary<string, object> : null;
         }
     }
 }

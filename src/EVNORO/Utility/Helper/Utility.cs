@@ -34,6 +34,15 @@ namespace EVNORO.Utility.Helper
         }
 
         /// <summary>
+        /// A nested JSON object, or null.
+        /// </summary>
+        public static Dictionary<string, object> GetDictionary(string key, Dictionary<string, object> dict)
+        {
+            object value;
+            return dict.TryGetValue(key, out value) ? value as Dictionary<string, object> : null;
+        }
+
+        /// <summary>
         /// One outline: a list of {"X": x, "Y": y} points.
         /// </summary>
         public static List<Point> GetField(string key, Dictionary<string, object> dict)
