@@ -112,6 +112,12 @@ namespace OverlayRuleAndMetadata.Tests
             Assert.True(maxime.ParseMetadataXML(Xml(Rules.Replace("'Door'", "'Gate'"))));
             Assert.Equal("Gate", Assert.Single(maxime.LineDetectionShapes).Name);
             Assert.Equal(Xml(Rules.Replace("'Door'", "'Gate'")), maxime.VCARuleXml);
+
+            // The same rules again while the change is still unread replace, not add to, the shapes.
+            maxime = NewMaxime();
+            maxime.ParseVCARuleXML(Xml(Rules));
+            Assert.True(maxime.ParseMetadataXML(Xml(Rules)));
+            Assert.Equal("Door", Assert.Single(maxime.LineDetectionShapes).Name);
         }
 
         [Fact]

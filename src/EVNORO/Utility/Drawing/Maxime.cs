@@ -180,7 +180,8 @@ namespace EVNORO.Utility.Drawing {
                     {
                         CheckVCADataRepaintFlags(rubeus);
 
-                        // Proc only runs when something differs, so an unchanged rule or project
+                        // Proc only runs when something differs or a rule change is still unread
+                        // (the old rule shapes are cleared first), so an unchanged rule or project
                         // packet that arrives again is not turned into duplicate shapes.
                         if (m_bMetaDataChanged || m_bRuleChanged || m_bProjectChanged || m_bEventChanged)
                         {
@@ -327,7 +328,8 @@ namespace EVNORO.Utility.Drawing {
                     ruleChanged = ComparesRubeusEvents_Rules(rubeus, m_previousRubeusRule);
                 }
 
-                if (ruleChanged)
+                // Proc also runs over an unchanged packet while an earlier change is unread.
+                if (ruleChanged || m_bRuleChanged)
                 {
                     // Old rule shapes are dropped before Proc runs over the same packet, so the
                     // rebuilt shapes replace them instead of being appended a second time.
@@ -446,7 +448,7 @@ namespace EVNORO.Utility.Drawing {
 
         private bool ComparesRubeusEvents_Project(Hagrid rubeus1, Hagrid rubeus2)
         {
-            if (rubeus1.Events.Count != 1 && rubeus2.Events.Count != 1) return true;
+            if (rubeus1.Events.Count != 1 || rubeus2.Events.Count != 1) return true;
 
             if (rubeus1.Events[0].Type != ContentType.Project ||
                 rubeus2.Events[0].Type != ContentType.Project) return true;
