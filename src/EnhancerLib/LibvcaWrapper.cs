@@ -51,7 +51,7 @@ namespace EnhancerLib
                 // Any nonzero result means the native context was not created.
                 if (result != 0)
                 {
-                    throw new ArgumentNullException("Fail to initiate vca library.");
+                    throw new InvalidOperationException("Fail to initiate vca library.");
                 }
             }
             catch (Exception e)

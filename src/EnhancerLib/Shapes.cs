@@ -96,10 +96,9 @@ namespace EnhancerLib
 
             private void OnTimeout(object source, ElapsedEventArgs e)
             {
-                // This flips the flag rather than clearing it. After StartTimer has set it true,
-                // the timeout turns it back to false and raises one more repaint so the highlight
+                // The timeout clears the flag and raises one more repaint so the highlight
                 // disappears.
-                m_triggered = !m_triggered;
+                m_triggered = false;
                 this.HandleRepaintEvent(EventArgs.Empty);
             }
 
@@ -225,7 +224,9 @@ namespace EnhancerLib
             {
                 m_objectPoints = objectList;
                 this.HandleRepaintEvent(EventArgs.Empty);
+                // Stop followed by Start restarts the 1.5 s countdown from this detection.
                 m_objectTimer.Enabled = true;
+                m_objectTimer.Stop();
                 m_objectTimer.Start();
             }
 

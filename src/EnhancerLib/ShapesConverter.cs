@@ -2,29 +2,46 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Runtime.InteropServices;
 
 namespace EnhancerLib
 {
     class ShapesConverter
     {
+        // The point arrays whose addresses a converter hands out stay pinned, so that the garbage
+        // collector neither moves nor frees them, until the same converter runs again on the same
+        // thread; by then the renderer has taken them.
+        [ThreadStatic]
+        static Dictionary<string, List<GCHandle>> t_pinned;
+
+        static List<GCHandle> NewPins(string converter)
+        {
+            if (t_pinned == null) t_pinned = new Dictionary<string, List<GCHandle>>();
+            List<GCHandle> pins;
+            if (t_pinned.TryGetValue(converter, out pins)) pins.ForEach(pin => pin.Free());
+            return t_pinned[converter] = new List<GCHandle>();
+        }
+
+        static IntPtr Pin(List<GCHandle> pins, Array array)
+        {
+            var pin = GCHandle.Alloc(array, GCHandleType.Pinned);
+            pins.Add(pin);
+            return pin.AddrOfPinnedObject();
+        }
+
         #region -Motion Detection
         /* ------ Motion Detection ------ */
         public static List<RendererVCAMotionDetectionAlert> ConvertMotionDetectionAlert(List<Shapes.Polygon> shapes)
         {
             List<RendererVCAMotionDetectionAlert> vcaPolygons = new List<RendererVCAMotionDetectionAlert>();
+            var pins = NewPins(nameof(ConvertMotionDetectionAlert));
 
             for (int i = 0; i < shapes.Count(); i++)
             {
                 RendererVCAMotionDetectionAlert vcaPoly = new RendererVCAMotionDetectionAlert();
 
                 PointF[] points = shapes[i].Points.ToArray();
-                unsafe
-                {
-                    fixed (PointF* p = points)
-                    {
-                        vcaPoly.Points = (IntPtr)p;
-                    }
-                }
+                vcaPoly.Points = Pin(pins, points);
 
                 vcaPoly.Count = points.Length;
                 vcaPolygons.Add(vcaPoly);
@@ -77,24 +94,19 @@ namespace EnhancerLib
             }
 
             List<RendererVCAFieldDetection> vcaFieldDetection = new List<RendererVCAFieldDetection>();
+            var pins = NewPins(nameof(ConvertFieldDetection));
             for (int i = 0; i < pointsList.Count; i++)
             {
-                unsafe
+                // Each entry pairs shapes[i] with pointsList[i]. Both lists are built in
+                // the same order, so the index links a rule to its own points.
+                var vcaField = new RendererVCAFieldDetection
                 {
-                    fixed (PointF* p = pointsList[i])
-                    {
-                        // Each entry pairs shapes[i] with pointsList[i]. Both lists are built in
-                        // the same order, so the index links a rule to its own points.
-                        var vcaField = new RendererVCAFieldDetection
-                        {
-                            RuleName = shapes[i].Name + "\0",
-                            Triggered = shapes[i].Triggered ? 1 : 0,
-                            Count = pointsList[i].Length,
-                            Points = (IntPtr)p
-                        };
-                        vcaFieldDetection.Add(vcaField);
-                    }
-                }
+                    RuleName = shapes[i].Name + "\0",
+                    Triggered = shapes[i].Triggered ? 1 : 0,
+                    Count = pointsList[i].Length,
+                    Points = Pin(pins, pointsList[i])
+                };
+                vcaFieldDetection.Add(vcaField);
             }
 
             return vcaFieldDetection;
@@ -117,19 +129,14 @@ namespace EnhancerLib
                 pointsList.Add(polygon.Points.ToArray());
             }
 
+            var pins = NewPins(nameof(ConvertFieldDetectionObjects));
             foreach (var points in pointsList)
             {
-                unsafe
+                objectsList.Add(new RendererVCAPolygon
                 {
-                    fixed (PointF* p = points)
-                    {
-                        objectsList.Add(new RendererVCAPolygon
-                        {
-                            Points = (IntPtr)p,
-                            Count = points.Length
-                        });
-                    }
-                }
+                    Points = Pin(pins, points),
+                    Count = points.Length
+                });
             }
 
             return objectsList;
@@ -216,19 +223,14 @@ namespace EnhancerLib
         public static List<RendererVCAExclusiveArea> ConvertExclusiveArea(List<Shapes.Polygon> shapes)
         {
             List<RendererVCAExclusiveArea> vcaPolygons = new List<RendererVCAExclusiveArea>();
+            var pins = NewPins(nameof(ConvertExclusiveArea));
 
             for (int i = 0; i < shapes.Count(); i++)
             {
                 RendererVCAExclusiveArea vcaPoly = new RendererVCAExclusiveArea();
 
                 PointF[] points = shapes[i].Points.ToArray();
-                unsafe
-                {
-                    fixed (PointF* p = points)
-                    {
-                        vcaPoly.Points = (IntPtr)p;
-                    }
-                }
+                vcaPoly.Points = Pin(pins, points);
 
                 vcaPoly.Count = points.Length;
                 vcaPolygons.Add(vcaPoly);
@@ -246,15 +248,10 @@ namespace EnhancerLib
             }
 
             List<RendererVCAExclusiveArea> exclusiveList = new List<RendererVCAExclusiveArea>();
+            var pins = NewPins(nameof(ConvertExclusiveArea));
             foreach (var points in pointsList)
             {
-                unsafe
-                {
-                    fixed (PointF* p = points)
-                    {
-                        exclusiveList.Add(new RendererVCAExclusiveArea { Points = (IntPtr)p, Count = points.Length });
-                    }
-                }
+                exclusiveList.Add(new RendererVCAExclusiveArea { Points = Pin(pins, points), Count = points.Length });
             }
             renderer.SetVCAExclusiveArea(exclusiveList);
         }
@@ -336,18 +333,13 @@ namespace EnhancerLib
 
             // The attribute index i matches the box's position in the list just given to
             // SetVCABoundingBox3D. Durations are sent as a separate pointer and count per box.
+            var pins = NewPins(nameof(ConvertBoundingBox3D));
             for (var i = 0; i < shapes.Count; i++)
             {
                 RendererVCABoundingBox3DAttribute attribute = new RendererVCABoundingBox3DAttribute();
 
                 var durations = shapes[i].Durations.ToArray();
-                unsafe
-                {
-                    fixed (int* p = durations)
-                    {
-                        attribute.Durations = (IntPtr)p;
-                    }
-                }
+                attribute.Durations = Pin(pins, durations);
 
                 // DurationCount is taken from the copied array. An empty Durations list sends a
                 // count of 0.
@@ -384,19 +376,14 @@ namespace EnhancerLib
         public static List<RendererVCAMissingObject> ConvertMissingObject(List<Shapes.Polygon> shapes)
         {
             List<RendererVCAMissingObject> vcaPolygons = new List<RendererVCAMissingObject>();
+            var pins = NewPins(nameof(ConvertMissingObject));
 
             for (int i = 0; i < shapes.Count(); i++)
             {
                 RendererVCAMissingObject vcaPoly = new RendererVCAMissingObject();
 
                 PointF[] points = shapes[i].Points.ToArray();
-                unsafe
-                {
-                    fixed (PointF* p = points)
-                    {
-                        vcaPoly.Points = (IntPtr)p;
-                    }
-                }
+                vcaPoly.Points = Pin(pins, points);
 
                 vcaPoly.Count = points.Length;
                 vcaPolygons.Add(vcaPoly);

@@ -101,6 +101,50 @@ namespace OverlayRuleAndMetadata.Tests
         }
 
         [Fact]
+        public void HighlightsAndObjectOutlinesEndAfterTheLastTrigger()
+        {
+            var line = new Shapes.LineDetection { Triggered = true };
+            line.Triggered = false;
+            var field = new Shapes.FieldDetection();
+            field.ObjectDetected(new List<Shapes.Polygon> { new Shapes.Polygon() });
+            System.Threading.Thread.Sleep(1000);
+            field.ObjectDetected(new List<Shapes.Polygon> { new Shapes.Polygon() });
+            System.Threading.Thread.Sleep(800);
+            Assert.Single(field.ObjectPoints);
+            Assert.False(line.Triggered);
+            System.Threading.Thread.Sleep(1200);
+            Assert.Empty(field.ObjectPoints);
+        }
+
+        [Fact]
+        public void ConvertedPointsStayInPlaceForTheRenderer()
+        {
+            var polygons = Enumerable.Range(1, 50).Select(i => new Shapes.Polygon { Points = { new PointF(i, 2 * i), new PointF(3 * i, 4 * i) } }).ToList();
+            var field = new Shapes.FieldDetection { Points = polygons[0].Points };
+            field.ObjectDetected(polygons);
+            var converted = new[] {
+                ShapesConverter.ConvertFieldDetection(new List<Shapes.FieldDetection> { field }).Select(f => Tuple.Create(f.Points, f.Count)),
+                ShapesConverter.ConvertFieldDetectionObjects(field).Select(p => Tuple.Create(p.Points, p.Count)),
+                ShapesConverter.ConvertExclusiveArea(polygons).Select(p => Tuple.Create(p.Points, p.Count)),
+                ShapesConverter.ConvertMotionDetectionAlert(polygons).Select(p => Tuple.Create(p.Points, p.Count)),
+                ShapesConverter.ConvertMissingObject(polygons).Select(p => Tuple.Create(p.Points, p.Count)) }.Select(c => c.ToList()).ToList();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            var garbage = Enumerable.Range(0, 100000).Select(i => new float[] { -1, -1, -1, -1 }).ToList();
+            foreach (var list in converted)
+            {
+                for (int i = 0; i < list.Count; i++)
+                {
+                    var read = new float[4];
+                    System.Runtime.InteropServices.Marshal.Copy(list[i].Item1, read, 0, 4);
+                    Assert.Equal(new float[] { i + 1, 2 * (i + 1), 3 * (i + 1), 4 * (i + 1) }, read);
+                }
+            }
+            GC.KeepAlive(garbage);
+        }
+
+        [Fact]
         public void OnlyAChangedRulePacketReplacesTheRules()
         {
             var maxime = NewMaxime();
