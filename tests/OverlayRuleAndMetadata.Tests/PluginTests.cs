@@ -254,7 +254,47 @@ namespace OverlayRuleAndMetadata.Tests
             Assert.StartsWith("system_ntp=", command.Parameter);
             Assert.EndsWith("&&system_updateinterval=3600", command.Parameter);
             Assert.False(manager.IsSetRecordingServerAsNTPServerChanged);
+
+            var restored = Site.NewManager(false);
+            foreach (var property in manager.Properties) restored.SetProperty(property.Key, property.Value);
+            restored.PropertiesLoaded();
+            Assert.True(restored.SetRecordingServerAsNTPServer);
+            Assert.False(restored.IsSetRecordingServerAsNTPServerChanged);
+
+            // A camera that is gone from the configuration is still taken as the new camera.
+            var removed = new Item(new FQID(Site.Server, Guid.Empty, Guid.NewGuid(), FolderType.No, Kind.Camera), "Removed");
+            manager.SelectedCamera = removed;
+            Site.WaitUntil(() => Site.Field<Item>(control, "m_targetCamera") == removed);
             control.Close();
+        }
+
+        [Fact]
+        public void SettingsDialogAlreadyShownStaysUpWhenAPanelArrives()
+        {
+            var toolbar = new OverlayRuleAndMetadata.Client.OverlayRuleAndMetadataViewItemToolbarPlugin().GenerateViewItemToolbarPluginInstance();
+            toolbar.Init(Site.View.GetChildren()[0], Site.Window);
+            toolbar.Activate();
+            var form = Application.OpenForms.Cast<Form>().Last(f => f.Text == "VCA display settings");
+            try
+            {
+                Assert.True(form.Visible);
+                EnvironmentManager.Instance.PostMessage(new Message(OverlayRuleAndMetadataDefinition.SetVCADisplaySettings)
+                {
+                    Data = new OverlayRuleAndMetadataDefinition.VCASettingsMessageData
+                    {
+                        UserControlPanel = new Panel(),
+                        Settings = new Dictionary<string, bool>(),
+                        ViewItemInstanceFQID = Site.View.GetChildren()[0].FQID,
+                        WindowFQID = Site.Window.FQID
+                    }
+                });
+                toolbar.Activate();
+                Assert.True(form.Visible);
+            }
+            finally
+            {
+                toolbar.Close();
+            }
         }
 
         [Fact]

@@ -32,9 +32,9 @@ namespace OverlayRuleAndMetadata.Background
             {
                 return metadata;
             }
-            // Without a following record there is nothing to step to, so the forward scan is
-            // skipped.
-            if (metadata.NextDateTime.HasValue == false)
+            // Without a following record within the window below there is nothing to step to, so
+            // the forward scan is skipped.
+            if (metadata.NextDateTime.HasValue == false || metadata.NextDateTime > dateTime.AddMilliseconds(100))
             {
                 return null;
             }

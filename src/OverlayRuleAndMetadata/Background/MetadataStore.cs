@@ -87,13 +87,14 @@ namespace OverlayRuleAndMetadata.Background
         }
 
         /// <summary>
-        /// Overlay removal runs on the UI thread; the ids are reset so a later draw adds fresh
-        /// overlays instead of updating removed ones.
+        /// Overlay removal runs on the UI thread; the ids are reset, and a record the worker is
+        /// still drawing adds no overlay after it. The worker is woken to see the cancellation.
         /// </summary>
         public void Stop()
         {
             StopMetadataLiveClearTimer();
             _cancellationTokenSource.Cancel();
+            SetMetadata(null);
             ClientControl.Instance.CallOnUiThread(() =>
             {
                 AddOn.ShapesOverlayRemove(_metadataObjectsShapeId);
@@ -198,14 +199,19 @@ namespace OverlayRuleAndMetadata.Background
 
         /// <summary>
         /// Adds an overlay when the id is empty, otherwise updates it in place; the returned id
-        /// must be stored by the caller to keep updating the same overlay.
+        /// must be stored by the caller to keep updating the same overlay. Once the store is
+        /// stopped, nothing is drawn and the id returned is empty.
         /// </summary>
         private Guid UpdateShapesOverlay(Guid shapeId, List<Shape> shapes)
         {
             var id = shapeId;
             ClientControl.Instance.CallOnUiThread(() =>
             {
-                if (id.Equals(Guid.Empty))
+                if (_cancellationTokenSource.IsCancellationRequested)
+                {
+                    id = Guid.Empty;
+                }
+                else if (id.Equals(Guid.Empty))
                 {
                     id = AddOn.ShapesOverlayAdd(shapes, new ShapesOverlayRenderParameters { ZOrder = 100 });
                 }

@@ -87,6 +87,11 @@ namespace OverlayRuleAndMetadata.Background
 		{
 			_stop = true;
             ClientControl.Instance.NewImageViewerControlEvent -= OnNewImageViewerControlEvent;
+            // The viewers still open are let go as if they closed.
+            lock (_metadataStores)
+            {
+                _metadataStores.Keys.ToList().ForEach(addon => OnImageViewerAddOnCloseEvent(addon, EventArgs.Empty));
+            }
             foreach (var receiver in _messageReceivers)
             {
                 EnvironmentManager.Instance.UnRegisterReceiver(receiver);
@@ -101,8 +106,8 @@ namespace OverlayRuleAndMetadata.Background
 		{
 			EnvironmentManager.Instance.Log (false, "OverlayRuleAndMetadata background thread", "Now starting...", null);
 
-			// Thread poll loop
-			while (!_stop) 
+			// Thread poll loop; a thread that a later Init replaced stops too
+			while (!_stop && _thread == Thread.CurrentThread) 
 			{
                 lock (_metadataStores)
                 {
@@ -115,7 +120,7 @@ namespace OverlayRuleAndMetadata.Background
                 Thread.Sleep(2000);
 			}
 			EnvironmentManager.Instance.Log (false, "OverlayRuleAndMetadata background thread", "Now stopping...", null);
-			_thread = null;
+			Interlocked.CompareExchange(ref _thread, null, Thread.CurrentThread);
         }
 
         private MetadataPlaybackSource OpenMetadataPlayback(Item metadata)
@@ -127,7 +132,9 @@ namespace OverlayRuleAndMetadata.Background
                 playbackSource.Init();
             }
             catch (Exception)
-            { }
+            {
+                playbackSource = null;
+            }
             return playbackSource;
         }
 
@@ -171,11 +178,16 @@ namespace OverlayRuleAndMetadata.Background
                 store.Start();
                 lock (_metadataStores)
                 {
-                    // A second event for the same viewer keeps the first store, but the new store
-                    // has already started.
+                    // A second event for the same viewer keeps the first store; the new one, already
+                    // started, is stopped and its playback source closed.
                     if (_metadataStores.ContainsKey(addon) == false)
                     {
                         _metadataStores.Add(addon, store);
+                    }
+                    else
+                    {
+                        playbacksource?.Close();
+                        store.Stop();
                     }
                 }
             }

@@ -22,6 +22,7 @@ namespace OverlayRuleAndMetadata.Client
             public const string VCA_RULE_XML = "VCARuleXml";
             public const string VCA_PROJECT_XML = "VCAProjectXml";
             public const string VCA_DISPLAY_OPTION = "VCADisplayOption";
+            public const string SET_RECORDING_SERVER_AS_NTP_SERVER = "SetRecordingServerAsNTPServer";
         }
         private Item _selectedCamera;
         private Item _relatedMetadata;
@@ -63,6 +64,12 @@ namespace OverlayRuleAndMetadata.Client
             if (!string.IsNullOrEmpty(vcaDisplayOption))
             {
                 _vcaDisplayOption = vcaDisplayOption;
+            }
+            var setRecordingServerAsNTPServer = GetProperty(PropertyKey.SET_RECORDING_SERVER_AS_NTP_SERVER);
+            if (!string.IsNullOrEmpty(setRecordingServerAsNTPServer))
+            {
+                // Loading the saved choice is no change to act upon.
+                _setRecordingServerAsNTPServer = bool.Parse(setRecordingServerAsNTPServer);
             }
         }
 
@@ -150,12 +157,12 @@ namespace OverlayRuleAndMetadata.Client
             set
             {
                 // True only when the new value differs from the old one.
-                _setRecordingServerAsNTPServerIsChanged = _setRecordingServerAsNTPServer == value ? false : true;
+                bool changed = _setRecordingServerAsNTPServer == value ? false : true;
+                _setRecordingServerAsNTPServerIsChanged |= changed;
                 _setRecordingServerAsNTPServer = value;
-                if (_setRecordingServerAsNTPServerIsChanged)
+                if (changed)
                 {
-                    // No SetProperty call comes before this save, so the flag is not among the
-                    // stored properties and PropertiesLoaded does not read it back.
+                    SetProperty(PropertyKey.SET_RECORDING_SERVER_AS_NTP_SERVER, value.ToString());
                     SaveProperties();
                 }
             }

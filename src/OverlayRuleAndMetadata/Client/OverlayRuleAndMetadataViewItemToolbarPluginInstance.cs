@@ -110,7 +110,8 @@ namespace OverlayRuleAndMetadata.Client
             }
             else
             {
-                if (_userctrlPanel == null)
+                // A form already shown modeless stays so, as it cannot become modal while visible.
+                if (_userctrlPanel == null || _vcaDisplaySettingsForm.Visible)
                 {
                     _vcaDisplaySettingsForm.Show();
                 }
@@ -374,6 +375,9 @@ namespace OverlayRuleAndMetadata.Client
             // Unregisters every receiver from Init so messages stop reaching a closed instance.
             _messageRegistrationObjects.ForEach(VideoOS.Platform.EnvironmentManager.Instance.UnRegisterReceiver);
             _messageRegistrationObjects.Clear();
+            // The hidden settings form, its check boxes and their font go with the instance.
+            _vcaDisplaySettingsForm?.Dispose();
+            _font.Dispose();
         }
     }
 }

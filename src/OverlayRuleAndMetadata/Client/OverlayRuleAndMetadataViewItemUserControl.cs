@@ -280,7 +280,7 @@ namespace OverlayRuleAndMetadata.Client
         {
             // The time sync is sent only in setup mode. The selected camera must also still
             // resolve in configuration with the same GUIDs.
-            if ((EnvironmentManager.Instance.Mode == Mode.ClientSetup) && (_viewItemManager.SelectedCamera != null) && (VideoOS.Platform.Configuration.Instance.GetItem(_viewItemManager.SelectedCamera.FQID).FQID.EqualGuids(_viewItemManager.SelectedCamera.FQID)))
+            if ((EnvironmentManager.Instance.Mode == Mode.ClientSetup) && (_viewItemManager.SelectedCamera != null) && (VideoOS.Platform.Configuration.Instance.GetItem(_viewItemManager.SelectedCamera.FQID)?.FQID.EqualGuids(_viewItemManager.SelectedCamera.FQID) == true))
             {
                 if (_viewItemManager.IsSetRecordingServerAsNTPServerChanged)
                 {
@@ -715,6 +715,7 @@ namespace OverlayRuleAndMetadata.Client
             }
             catch (Exception)
             {
+                _metadataPlaybackSource = null;
             }
         }
 
@@ -1616,6 +1617,7 @@ namespace OverlayRuleAndMetadata.Client
             }
             catch (Exception)
             {
+                _bitmapVideoSource = null;
             }
         }
 
