@@ -123,11 +123,11 @@ namespace OverlayRuleAndMetadata.Tests
             var field = new Shapes.FieldDetection { Points = polygons[0].Points };
             field.ObjectDetected(polygons);
             var converted = new[] {
-                ShapesConverter.ConvertFieldDetection(new List<Shapes.FieldDetection> { field }).Select(f => Tuple.Create(f.Points, f.Count)),
-                ShapesConverter.ConvertFieldDetectionObjects(field).Select(p => Tuple.Create(p.Points, p.Count)),
-                ShapesConverter.ConvertExclusiveArea(polygons).Select(p => Tuple.Create(p.Points, p.Count)),
-                ShapesConverter.ConvertMotionDetectionAlert(polygons).Select(p => Tuple.Create(p.Points, p.Count)),
-                ShapesConverter.ConvertMissingObject(polygons).Select(p => Tuple.Create(p.Points, p.Count)) }.Select(c => c.ToList()).ToList();
+                ShapesConverter.ConvertFieldDetection(new List<Shapes.FieldDetection> { field }).Select(f => f.Points),
+                ShapesConverter.ConvertFieldDetectionObjects(field).Select(p => p.Points),
+                ShapesConverter.ConvertExclusiveArea(polygons).Select(p => p.Points),
+                ShapesConverter.ConvertMotionDetectionAlert(polygons).Select(p => p.Points),
+                ShapesConverter.ConvertMissingObject(polygons).Select(p => p.Points) }.Select(c => c.ToList()).ToList();
             GC.Collect();
             GC.WaitForPendingFinalizers();
             GC.Collect();
@@ -137,7 +137,7 @@ namespace OverlayRuleAndMetadata.Tests
                 for (int i = 0; i < list.Count; i++)
                 {
                     var read = new float[4];
-                    System.Runtime.InteropServices.Marshal.Copy(list[i].Item1, read, 0, 4);
+                    System.Runtime.InteropServices.Marshal.Copy(list[i], read, 0, 4);
                     Assert.Equal(new float[] { i + 1, 2 * (i + 1), 3 * (i + 1), 4 * (i + 1) }, read);
                 }
             }
