@@ -169,7 +169,7 @@ namespace OverlayRuleAndMetadata.Tests
         {
             var packet = Xml("{'Tag':'Rule','Data':{'IsScheduled':true,'Roi':{},'ScheduledRoi':{"
                 + "'MotionDetection':[{'RuleName':'Night','PolygonStd':[{'X':0,'Y':0},{'X':50,'Y':0},{'X':50,'Y':50}]}]}}}");
-            var rule = (RuleMotionDetection)Assert.Single(new Hagrid(packet).Events);
+            var rule = (RuleMotionDetection)Assert.Single(new VcaPacket(packet).Events);
             Assert.True(rule.isScheduled);
             Assert.Equal("Night", rule.ruleName);
 
@@ -201,8 +201,8 @@ namespace OverlayRuleAndMetadata.Tests
         [InlineData("<tt:Frame xmlns:tt=\"x\"><MetaData>eyJUYWciOiJNZXRhRGF0YSJ9</MetaData></tt:Frame>")]
         public void MalformedRecordsGiveNoRecords(string xml)
         {
-            Assert.False(new Hagrid(xml).IsValid());
-            Assert.False(new Hagrid(Xml("{'Tag':'Unknown'}")).IsValid());
+            Assert.False(new VcaPacket(xml).IsValid());
+            Assert.False(new VcaPacket(Xml("{'Tag':'Unknown'}")).IsValid());
         }
     }
 }

@@ -74,7 +74,7 @@ namespace OverlayRuleAndMetadata.Background
         }
 
         /// <summary>
-        /// Only a record that Hagrid parses into a MetaData (frame) record counts as a frame record;
+        /// Only a record that VcaPacket parses into a MetaData (frame) record counts as a frame record;
         /// an empty metadata string is rejected before parsing.
         /// </summary>
         private static bool IsFrameBaseMetadata(MetadataPlaybackData meta)
@@ -84,7 +84,7 @@ namespace OverlayRuleAndMetadata.Background
             {
                 return false;
             }
-            return new Hagrid(xmlString).Events.Any(data => data.Type == ContentType.MetaData);
+            return new VcaPacket(xmlString).Events.Any(data => data.Type == ContentType.MetaData);
         }
     }
 }

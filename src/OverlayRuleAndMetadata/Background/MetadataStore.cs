@@ -178,7 +178,7 @@ namespace OverlayRuleAndMetadata.Background
                     var metadataString = xMetadata.GetMetadataString();
                     try
                     {
-                        var data = new Hagrid(metadataString);
+                        var data = new VcaPacket(metadataString);
                         if (data.IsValid() == false)
                         {
                             throw new ArgumentException("no correlated data");

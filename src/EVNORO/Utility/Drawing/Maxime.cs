@@ -30,8 +30,8 @@ namespace EVNORO.Utility.Drawing {
         bool m_bEventChanged;
         bool m_bVCAOptionChanged;
         bool m_bMetaDataCompleted = true;
-        Hagrid m_previousRubeusRule;
-        Hagrid m_previousRubeusProject;
+        VcaPacket m_previousRulePacket;
+        VcaPacket m_previousProjectPacket;
 
         RendererVCAOption m_vcaOption;
 
@@ -111,8 +111,8 @@ namespace EVNORO.Utility.Drawing {
             m_project = new Project("Project", System.DateTime.UtcNow.ToString("u"));
             // Clearing both baselines makes the next rule and project packets always count as
             // changed.
-            m_previousRubeusRule = null;
-            m_previousRubeusProject = null;
+            m_previousRulePacket = null;
+            m_previousProjectPacket = null;
 
             ResetVCARenderOption();
             ClearRuleShapes();
@@ -128,14 +128,14 @@ namespace EVNORO.Utility.Drawing {
                 {
                     // Any exception thrown while parsing or applying the packet is swallowed, and
                     // the previous state stays in place. Shapes added before the failure are kept.
-                    Hagrid rubeus = new Hagrid(xml);
-                    if (rubeus.IsValid())
+                    VcaPacket packet = new VcaPacket(xml);
+                    if (packet.IsValid())
                     {
                         // Rule shapes are appended, not replaced, so the caller must clear the old
                         // ones first, or this adds to the existing shapes.
-                        rubeus.Events.ForEach(new System.Action<VcaData>(Proc));
+                        packet.Events.ForEach(new System.Action<VcaData>(Proc));
                         m_bRuleChanged = true;
-                        m_previousRubeusRule = rubeus;
+                        m_previousRulePacket = packet;
                         m_vcaRuleXml = xml;
                     }
                 }
@@ -149,12 +149,12 @@ namespace EVNORO.Utility.Drawing {
             {
                 try
                 {
-                    Hagrid rubeus = new Hagrid(xml);
-                    if (rubeus.IsValid())
+                    VcaPacket packet = new VcaPacket(xml);
+                    if (packet.IsValid())
                     {
-                        rubeus.Events.ForEach(new System.Action<VcaData>(Proc));
+                        packet.Events.ForEach(new System.Action<VcaData>(Proc));
                         m_bProjectChanged = true;                        
-                        m_previousRubeusProject = rubeus;
+                        m_previousProjectPacket = packet;
                         m_vcaProjectXml = xml;
                     }
                 }
@@ -175,17 +175,17 @@ namespace EVNORO.Utility.Drawing {
             {
                 try
                 {
-                    Hagrid rubeus = new Hagrid(xml);
-                    if (rubeus.IsValid())
+                    VcaPacket packet = new VcaPacket(xml);
+                    if (packet.IsValid())
                     {
-                        CheckVCADataRepaintFlags(rubeus);
+                        CheckVCADataRepaintFlags(packet);
 
                         // Proc only runs when something differs or a rule change is still unread
                         // (the old rule shapes are cleared first), so an unchanged rule or project
                         // packet that arrives again is not turned into duplicate shapes.
                         if (m_bMetaDataChanged || m_bRuleChanged || m_bProjectChanged || m_bEventChanged)
                         {
-                            rubeus.Events.ForEach(new System.Action<VcaData>(Proc));
+                            packet.Events.ForEach(new System.Action<VcaData>(Proc));
                             bRuleProjectMetadataEventChanged = true;
                         }
 
@@ -299,33 +299,33 @@ namespace EVNORO.Utility.Drawing {
         #endregion
 
         #region Check repaint flags
-        private void CheckVCADataRepaintFlags(Hagrid rubeus)
+        private void CheckVCADataRepaintFlags(VcaPacket packet)
         {
             // Only the first entry of the packet decides its kind. A packet whose first entry is
             // metadata counts as metadata even if later entries are of other types.
-            m_bMetaDataChanged = (rubeus.Events.Count > 0 &&
-                                 rubeus.Events[0].Type == ContentType.MetaData);
+            m_bMetaDataChanged = (packet.Events.Count > 0 &&
+                                 packet.Events[0].Type == ContentType.MetaData);
 
-            m_bEventChanged = (rubeus.Events.Count > 0 &&
-                                 rubeus.Events[0].Type == ContentType.Event);
+            m_bEventChanged = (packet.Events.Count > 0 &&
+                                 packet.Events[0].Type == ContentType.Event);
 
-            UpdateRuleChangedFlag(rubeus);
+            UpdateRuleChangedFlag(packet);
 
-            UpdateProjectChangedFlag(rubeus);
+            UpdateProjectChangedFlag(packet);
         }
 
-        private void UpdateRuleChangedFlag(Hagrid rubeus)
+        private void UpdateRuleChangedFlag(VcaPacket packet)
         {
             bool ruleChanged = false;
-            if (rubeus.Events.Count > 0 && rubeus.Events[0].Type == ContentType.Rule)
+            if (packet.Events.Count > 0 && packet.Events[0].Type == ContentType.Rule)
             {
-                if (m_previousRubeusRule == null)
+                if (m_previousRulePacket == null)
                 {
                     ruleChanged = true;
                 }
                 else
                 {
-                    ruleChanged = ComparesRubeusEvents_Rules(rubeus, m_previousRubeusRule);
+                    ruleChanged = ComparesPacketEvents_Rules(packet, m_previousRulePacket);
                 }
 
                 // Proc also runs over an unchanged packet while an earlier change is unread.
@@ -338,7 +338,7 @@ namespace EVNORO.Utility.Drawing {
 
                 // The newest rule packet becomes the baseline even when nothing differed, so the
                 // next comparison is always against the latest packet seen.
-                m_previousRubeusRule = rubeus;
+                m_previousRulePacket = packet;
             }
 
             // The flag is only ever raised here, never lowered, so a change reported earlier (for
@@ -350,21 +350,21 @@ namespace EVNORO.Utility.Drawing {
             }
         }
 
-        private void UpdateProjectChangedFlag(Hagrid rubeus)
+        private void UpdateProjectChangedFlag(VcaPacket packet)
         {
             bool projectChanged = false;
-            if (rubeus.Events.Count > 0 && rubeus.Events[0].Type == ContentType.Project)
+            if (packet.Events.Count > 0 && packet.Events[0].Type == ContentType.Project)
             {
-                if (m_previousRubeusProject == null)
+                if (m_previousProjectPacket == null)
                 {
                     projectChanged = true;
                 }
                 else
                 {
-                    projectChanged = ComparesRubeusEvents_Project(rubeus, m_previousRubeusProject);
+                    projectChanged = ComparesPacketEvents_Project(packet, m_previousProjectPacket);
                 }
 
-                m_previousRubeusProject = rubeus;
+                m_previousProjectPacket = packet;
             }
 
             // Unlike the rule flag, the project flag is overwritten on every metadata packet, so a
@@ -378,20 +378,20 @@ namespace EVNORO.Utility.Drawing {
         /// geometry. Entries are compared position by position, so the same rules in a different
         /// order count as a change.
         /// </summary>
-        private bool ComparesRubeusEvents_Rules(Hagrid rubeus1, Hagrid rubeus2)
+        private bool ComparesPacketEvents_Rules(VcaPacket packet1, VcaPacket packet2)
         {
-            if (rubeus1.Events.Count != rubeus2.Events.Count) return true;
+            if (packet1.Events.Count != packet2.Events.Count) return true;
 
-            for (int i = 0; i < rubeus1.Events.Count; i++)
+            for (int i = 0; i < packet1.Events.Count; i++)
             {
                 // A non-rule entry anywhere in either packet is treated as a change, which also
                 // keeps the casts below from failing.
-                if (rubeus1.Events[i].Type != ContentType.Rule ||
-                    rubeus2.Events[i].Type != ContentType.Rule) return true;
+                if (packet1.Events[i].Type != ContentType.Rule ||
+                    packet2.Events[i].Type != ContentType.Rule) return true;
 
 
-                var rule1 = (Rule)rubeus1.Events[i];
-                var rule2 = (Rule)rubeus2.Events[i];
+                var rule1 = (Rule)packet1.Events[i];
+                var rule2 = (Rule)packet2.Events[i];
 
                 if (rule1.ruleType != rule2.ruleType)
                 {
@@ -446,15 +446,15 @@ namespace EVNORO.Utility.Drawing {
             return false;
         }
 
-        private bool ComparesRubeusEvents_Project(Hagrid rubeus1, Hagrid rubeus2)
+        private bool ComparesPacketEvents_Project(VcaPacket packet1, VcaPacket packet2)
         {
-            if (rubeus1.Events.Count != 1 || rubeus2.Events.Count != 1) return true;
+            if (packet1.Events.Count != 1 || packet2.Events.Count != 1) return true;
 
-            if (rubeus1.Events[0].Type != ContentType.Project ||
-                rubeus2.Events[0].Type != ContentType.Project) return true;
+            if (packet1.Events[0].Type != ContentType.Project ||
+                packet2.Events[0].Type != ContentType.Project) return true;
 
-            var project1 = (Project)rubeus1.Events[0];
-            var project2 = (Project)rubeus2.Events[0];
+            var project1 = (Project)packet1.Events[0];
+            var project2 = (Project)packet2.Events[0];
 
             if (project1.CamHeight != project2.CamHeight ||
                 project1.IsFishEye != project2.IsFishEye ||

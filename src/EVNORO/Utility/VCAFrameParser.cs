@@ -14,7 +14,7 @@ namespace EVNORO.Utility
     /// Turns one XML analytics frame into event entries; any missing piece or parse failure leaves
     /// Events empty rather than throwing.
     /// </summary>
-    public class Acromantula
+    public class VCAFrameParser
     {
 
         private static string XML_VCA_DATA_TAG = "MetaData";
@@ -27,7 +27,7 @@ namespace EVNORO.Utility
         public List<Dictionary<string, dynamic>> Events = new List<Dictionary<string, dynamic>>();
         
 
-        public Acromantula(string xml)
+        public VCAFrameParser(string xml)
         {
             XmlDocument xmlDoc;
             xmlDoc = new XmlDocument();
@@ -95,28 +95,28 @@ namespace EVNORO.Utility
                 return false;
             }
             
-            VCAData bluebottleData;
+            VCAData vcaData;
 
             // Tag values are matched case-sensitively; unknown tags return false and add nothing.
             switch ((string)tag.ToString())
             {
                 case "Event":
-                    bluebottleData = new VCAEvent(dateTime);
+                    vcaData = new VCAEvent(dateTime);
                     break;
                 case "MetaData":
-                    bluebottleData = new VCAMetaData(dateTime);
+                    vcaData = new VCAMetaData(dateTime);
                     break;
                 case "Project":
-                    bluebottleData = new VCAProject(dateTime);
+                    vcaData = new VCAProject(dateTime);
                     break;
                 case "Rule":
-                    bluebottleData = new VCARule(dateTime);
+                    vcaData = new VCARule(dateTime);
                     break;
                 default:
                     return false;
             }
 
-            return bluebottleData.Parse(saJson, ref Events);
+            return vcaData.Parse(saJson, ref Events);
         }
     }
 }

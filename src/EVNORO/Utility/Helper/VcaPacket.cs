@@ -5,23 +5,23 @@ namespace EVNORO.Utility.Helper
     /// <summary>
     /// Turns VCA XML into a list of typed records.
     /// </summary>
-    public class Hagrid
+    public class VcaPacket
     {
         /// <summary>
         /// 解析出來的內容
         /// </summary>
         public List<VcaData> Events = new List<VcaData>();
 
-        public Hagrid(string xml)
+        public VcaPacket(string xml)
         {
-            Acromantula acromantula = new Acromantula(xml);
+            VCAFrameParser frameParser = new VCAFrameParser(xml);
 
             // When parsing fails, Events stays empty and IsValid returns false.
-            if (!acromantula.IsValid()) return;
+            if (!frameParser.IsValid()) return;
 
             // Each parsed entry becomes at most one record, so Events keeps the order in which
             // entries were parsed.
-            acromantula.Events.ForEach(Proc);
+            frameParser.Events.ForEach(Proc);
         }
 
         private void Proc(Dictionary<string, object> vcaInfo)
