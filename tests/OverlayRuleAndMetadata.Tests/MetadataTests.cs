@@ -39,65 +39,65 @@ namespace OverlayRuleAndMetadata.Tests
 
         internal const string Alarm = "{'Tag':'Event','Data':{'BehaviorAlarmInfo':[{'RuleName':'Door','RuleType':'LineCrossingDetection','EdgeEvent':'Rising'}]}}";
 
-        private static Maxime NewMaxime()
+        private static VCAOverlay NewOverlay()
         {
-            var maxime = new Maxime { Libvca = new LibvcaWrapper() };
-            maxime.ResetParameters();
-            return maxime;
+            var overlay = new VCAOverlay { Libvca = new LibvcaWrapper() };
+            overlay.ResetParameters();
+            return overlay;
         }
 
         [Fact]
         public void PacketsBecomeRuleObjectAndCellMotionShapes()
         {
-            var maxime = NewMaxime();
-            maxime.ParseVCARuleXML(Xml(Rules));
-            Assert.True(maxime.ParseMetadataXML(Xml(ProjectRecord)));
-            Assert.True(maxime.ParseMetadataXML(Xml(Frame)));
+            var overlay = NewOverlay();
+            overlay.ParseVCARuleXML(Xml(Rules));
+            Assert.True(overlay.ParseMetadataXML(Xml(ProjectRecord)));
+            Assert.True(overlay.ParseMetadataXML(Xml(Frame)));
 
-            var line = Assert.Single(maxime.LineDetectionShapes);
+            var line = Assert.Single(overlay.LineDetectionShapes);
             Assert.Equal("Door", line.Name);
             Assert.Equal(new PointF(500, 120), line.Points[1]);
-            Assert.Equal(new[] { "Yard", "Motion1" }, maxime.FieldDetectionShapes.Select(f => f.Name));
-            Assert.Equal(3, Assert.Single(maxime.ExclusiveAreaShapes).Points.Count);
+            Assert.Equal(new[] { "Yard", "Motion1" }, overlay.FieldDetectionShapes.Select(f => f.Name));
+            Assert.Equal(3, Assert.Single(overlay.ExclusiveAreaShapes).Points.Count);
 
-            var person = Assert.Single(maxime.BoundingBox3DShapes);
+            var person = Assert.Single(overlay.BoundingBox3DShapes);
             Assert.Equal(8, person.Points.Count);
             Assert.Equal(new PointF(5000, 6000 - 1700), person.Peak);
             Assert.Equal(new PointF(4000, 6000), person.Origin);
             Assert.Equal(new[] { 3 }, person.Durations);
             Assert.Equal(2, person.Speed);
-            var face = Assert.Single(maxime.FaceShapes);
+            var face = Assert.Single(overlay.FaceShapes);
             Assert.Equal(new[] { 10f, 20f, 30f, 40f }, new[] { face.X, face.Y, face.Width, face.Height });
-            var vehicle = Assert.Single(maxime.VehicleShapes);
+            var vehicle = Assert.Single(overlay.VehicleShapes);
             Assert.Equal(new[] { 100f, 200f, 300f, 400f }, new[] { vehicle.Left, vehicle.Top, vehicle.Right, vehicle.Bottom });
-            Assert.Equal("00ff00", maxime.CellMotionShapes.ActiveCells);
-            Assert.Equal(new Size(16, 12), maxime.CellMotionShapes.Layout);
+            Assert.Equal("00ff00", overlay.CellMotionShapes.ActiveCells);
+            Assert.Equal(new Size(16, 12), overlay.CellMotionShapes.Layout);
 
-            maxime.ClearMetadataShapes();
-            Assert.Empty(maxime.VehicleShapes);
+            overlay.ClearMetadataShapes();
+            Assert.Empty(overlay.VehicleShapes);
         }
 
         [Fact]
         public void PersonGetsNoBoxWithoutProject()
         {
-            var maxime = NewMaxime();
-            Assert.True(maxime.ParseMetadataXML(Xml(Frame)));
-            Assert.Empty(maxime.BoundingBox3DShapes);
-            Assert.Single(maxime.FaceShapes);
+            var overlay = NewOverlay();
+            Assert.True(overlay.ParseMetadataXML(Xml(Frame)));
+            Assert.Empty(overlay.BoundingBox3DShapes);
+            Assert.Single(overlay.FaceShapes);
         }
 
         [Fact]
         public void EventsTriggerTheRuleOfTheSameName()
         {
-            var maxime = NewMaxime();
-            maxime.ParseVCARuleXML(Xml(Rules));
-            Assert.True(maxime.ParseMetadataXML(Xml(Alarm)));
-            Assert.True(maxime.LineDetectionShapes[0].Triggered);
-            Assert.All(maxime.FieldDetectionShapes, f => Assert.False(f.Triggered));
+            var overlay = NewOverlay();
+            overlay.ParseVCARuleXML(Xml(Rules));
+            Assert.True(overlay.ParseMetadataXML(Xml(Alarm)));
+            Assert.True(overlay.LineDetectionShapes[0].Triggered);
+            Assert.All(overlay.FieldDetectionShapes, f => Assert.False(f.Triggered));
 
-            maxime.ParseMetadataXML(Xml("{'Tag':'Event','Data':{'CellMotionInfo':[{'Name':'Motion1','Status':1,'IsScheduled':false}]}}"));
-            Assert.True(maxime.FieldDetectionShapes.Single(f => f.Name == "Motion1").Triggered);
-            Assert.False(maxime.FieldDetectionShapes.Single(f => f.Name == "Yard").Triggered);
+            overlay.ParseMetadataXML(Xml("{'Tag':'Event','Data':{'CellMotionInfo':[{'Name':'Motion1','Status':1,'IsScheduled':false}]}}"));
+            Assert.True(overlay.FieldDetectionShapes.Single(f => f.Name == "Motion1").Triggered);
+            Assert.False(overlay.FieldDetectionShapes.Single(f => f.Name == "Yard").Triggered);
         }
 
         [Fact]
@@ -147,21 +147,21 @@ namespace OverlayRuleAndMetadata.Tests
         [Fact]
         public void OnlyAChangedRulePacketReplacesTheRules()
         {
-            var maxime = NewMaxime();
-            Assert.True(maxime.ParseMetadataXML(Xml(Rules)));
-            maxime.RuleChanged = false;
-            Assert.False(maxime.ParseMetadataXML(Xml(Rules)));
-            Assert.False(maxime.RuleChanged);
+            var overlay = NewOverlay();
+            Assert.True(overlay.ParseMetadataXML(Xml(Rules)));
+            overlay.RuleChanged = false;
+            Assert.False(overlay.ParseMetadataXML(Xml(Rules)));
+            Assert.False(overlay.RuleChanged);
 
-            Assert.True(maxime.ParseMetadataXML(Xml(Rules.Replace("'Door'", "'Gate'"))));
-            Assert.Equal("Gate", Assert.Single(maxime.LineDetectionShapes).Name);
-            Assert.Equal(Xml(Rules.Replace("'Door'", "'Gate'")), maxime.VCARuleXml);
+            Assert.True(overlay.ParseMetadataXML(Xml(Rules.Replace("'Door'", "'Gate'"))));
+            Assert.Equal("Gate", Assert.Single(overlay.LineDetectionShapes).Name);
+            Assert.Equal(Xml(Rules.Replace("'Door'", "'Gate'")), overlay.VCARuleXml);
 
             // The same rules again while the change is still unread replace, not add to, the shapes.
-            maxime = NewMaxime();
-            maxime.ParseVCARuleXML(Xml(Rules));
-            Assert.True(maxime.ParseMetadataXML(Xml(Rules)));
-            Assert.Equal("Door", Assert.Single(maxime.LineDetectionShapes).Name);
+            overlay = NewOverlay();
+            overlay.ParseVCARuleXML(Xml(Rules));
+            Assert.True(overlay.ParseMetadataXML(Xml(Rules)));
+            Assert.Equal("Door", Assert.Single(overlay.LineDetectionShapes).Name);
         }
 
         [Fact]
@@ -173,26 +173,26 @@ namespace OverlayRuleAndMetadata.Tests
             Assert.True(rule.isScheduled);
             Assert.Equal("Night", rule.ruleName);
 
-            var maxime = NewMaxime();
-            maxime.ParseVCARuleXML(packet);
-            Assert.Empty(maxime.FieldDetectionShapes);
+            var overlay = NewOverlay();
+            overlay.ParseVCARuleXML(packet);
+            Assert.Empty(overlay.FieldDetectionShapes);
         }
 
         [Fact]
         public void DisplayOptionsConvertBothWays()
         {
-            var maxime = NewMaxime();
-            Assert.Equal("1111001111", maxime.ConvertVCAOptionToString());
-            maxime.ConvertStringToVCAOption("1010101010");
-            Assert.Equal("1010101010", maxime.ConvertVCAOptionToString());
-            Assert.False(maxime.ConvertVCAOptionToDict()["ShowRule"]);
-            Assert.True(maxime.ConvertVCAOptionToDict()["ShowObjectSpeed"]);
+            var overlay = NewOverlay();
+            Assert.Equal("1111001111", overlay.ConvertVCAOptionToString());
+            overlay.ConvertStringToVCAOption("1010101010");
+            Assert.Equal("1010101010", overlay.ConvertVCAOptionToString());
+            Assert.False(overlay.ConvertVCAOptionToDict()["ShowRule"]);
+            Assert.True(overlay.ConvertVCAOptionToDict()["ShowObjectSpeed"]);
 
-            maxime.ConvertDictToVCAOption(new Dictionary<string, bool> { { "ShowRule", true }, { "ShowCellMotion", true }, { "Enable", false } });
-            Assert.Equal("1110101011", maxime.ConvertVCAOptionToString());
+            overlay.ConvertDictToVCAOption(new Dictionary<string, bool> { { "ShowRule", true }, { "ShowCellMotion", true }, { "Enable", false } });
+            Assert.Equal("1110101011", overlay.ConvertVCAOptionToString());
 
-            maxime.ConvertStringToVCAOption("101");
-            Assert.Equal("1111001111", maxime.ConvertVCAOptionToString());
+            overlay.ConvertStringToVCAOption("101");
+            Assert.Equal("1111001111", overlay.ConvertVCAOptionToString());
         }
 
         [Theory]

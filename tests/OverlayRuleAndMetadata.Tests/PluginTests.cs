@@ -135,10 +135,10 @@ namespace OverlayRuleAndMetadata.Tests
         {
             var control = Site.Open(Site.NewManager());
             Site.WaitUntil(() => Site.Field<RendererOption>(control, "m_rrOption").InVPicture.Width == 64);
-            var maxime = Site.Field<Maxime>(control, "m_maxime");
-            Site.WaitUntil(() => maxime.VehicleShapes.Count == 1);
-            Assert.Equal("Door", maxime.LineDetectionShapes.Single().Name);
-            Assert.Single(maxime.BoundingBox3DShapes);
+            var overlay = Site.Field<VCAOverlay>(control, "m_vcaOverlay");
+            Site.WaitUntil(() => overlay.VehicleShapes.Count == 1);
+            Assert.Equal("Door", overlay.LineDetectionShapes.Single().Name);
+            Assert.Single(overlay.BoundingBox3DShapes);
             Assert.Equal("Entrance", Site.Field<string>(control, "m_Info"));
 
             var settings = Site.PostedData<OverlayRuleAndMetadataDefinition.VCASettingsMessageData>().Last();
@@ -156,8 +156,8 @@ namespace OverlayRuleAndMetadata.Tests
             toolbar.Init(Site.View.GetChildren()[0], Site.Window);
             var manager = Site.NewManager();
             var control = Site.Open(manager);
-            var maxime = Site.Field<Maxime>(control, "m_maxime");
-            Site.WaitUntil(() => maxime.ProjectChanged || maxime.VCAProjectXml != null);
+            var overlay = Site.Field<VCAOverlay>(control, "m_vcaOverlay");
+            Site.WaitUntil(() => overlay.ProjectChanged || overlay.VCAProjectXml != null);
 
             // The person's clicks, while the dialog is up: a box, then Enable off and on again.
             var seen = new List<string>();
@@ -170,9 +170,9 @@ namespace OverlayRuleAndMetadata.Tests
                 var boxes = form.Controls.OfType<CheckBox>().ToList();
                 var enable = boxes.Single(c => c.Text == "Enable");
                 boxes.Single(c => c.Text == "Show Tracking Position").Checked = true;
-                seen.Add(maxime.ConvertVCAOptionToString());
+                seen.Add(overlay.ConvertVCAOptionToString());
                 enable.Checked = false;
-                seen.Add(maxime.ConvertVCAOptionToString() + boxes.Count(c => c != enable && (c.Checked || c.Enabled)));
+                seen.Add(overlay.ConvertVCAOptionToString() + boxes.Count(c => c != enable && (c.Checked || c.Enabled)));
                 enable.Checked = true;
                 form.Hide();
             };
@@ -195,9 +195,9 @@ namespace OverlayRuleAndMetadata.Tests
             {
                 var reopened = Site.Open(restored, Mode.ClientSetup);
                 Assert.Equal(Site.Camera, restored.SelectedCamera);
-                var restoredMaxime = Site.Field<Maxime>(reopened, "m_maxime");
-                Assert.Equal("Door", restoredMaxime.LineDetectionShapes.Single().Name);
-                Assert.Equal("1111000011", restoredMaxime.ConvertVCAOptionToString());
+                var restoredOverlay = Site.Field<VCAOverlay>(reopened, "m_vcaOverlay");
+                Assert.Equal("Door", restoredOverlay.LineDetectionShapes.Single().Name);
+                Assert.Equal("1111000011", restoredOverlay.ConvertVCAOptionToString());
                 reopened.Close();
             }
             finally
@@ -220,7 +220,7 @@ namespace OverlayRuleAndMetadata.Tests
                 var metadata = Site.Field<PlaybackTimeInformationData>(control, "_metadataPlaybackCurrentTimeInformation");
                 return video?.CurrentTime == Site.Start && metadata?.CurrentTime == Site.Start.AddMilliseconds(80);
             });
-            Assert.Single(Site.Field<Maxime>(control, "m_maxime").VehicleShapes);
+            Assert.Single(Site.Field<VCAOverlay>(control, "m_vcaOverlay").VehicleShapes);
 
             EnvironmentManager.Instance.PostMessage(new Message(MessageId.SmartClient.PlaybackIndication, new PlaybackCommandData { Command = "Begin" }));
             EnvironmentManager.Instance.PostMessage(new Message(MessageId.SmartClient.PlaybackIndication, new PlaybackCommandData { Command = "Next" }));

@@ -33,7 +33,7 @@ namespace OverlayRuleAndMetadata.Client
         private string m_Info = string.Empty;
         #endregion
 
-        #region Maxime
+        #region VCAOverlay
         private string m_previousActiveCell = "";
 
         #region Metadata
@@ -50,7 +50,7 @@ namespace OverlayRuleAndMetadata.Client
 
         #region Renderer
 
-        private Maxime m_maxime = new Maxime();
+        private VCAOverlay m_vcaOverlay = new VCAOverlay();
         private MManager m_mmanager = null;
         private Renderer m_renderer = null;
         private RendererOption m_rrOption;
@@ -98,7 +98,7 @@ namespace OverlayRuleAndMetadata.Client
         /// </summary>
         private System.Timers.Timer m_metadataClearTimer = new System.Timers.Timer(1500);
         private DateTime m_previousActiveCellDataTime = new DateTime();
-        #endregion Maxime
+        #endregion VCAOverlay
 
         public OverlayRuleAndMetadataViewItemUserControl(OverlayRuleAndMetadataViewItemManager viewItemManager)
         {
@@ -163,8 +163,8 @@ namespace OverlayRuleAndMetadata.Client
         /// </remarks>
         public override async void Init()
         {
-            // Listeners are set up first. The renderer is created before Maxime state and saved
-            // properties are loaded, because loading pushes shapes to the renderer. Video is
+            // Listeners are set up first. The renderer is created before the overlay state and
+            // saved properties are loaded, because loading pushes shapes to the renderer. Video is
             // opened before metadata.
             SetUpApplicationEventListeners();
 
@@ -172,7 +172,7 @@ namespace OverlayRuleAndMetadata.Client
             Renderer_Initial(panel);
 
             // VCA processing
-            Maxime_Initial();
+            VCAOverlay_Initial();
             LoadViewItemMgrParameters();
 
             await OpenVideo(EnvironmentManager.Instance.Mode);
@@ -185,13 +185,13 @@ namespace OverlayRuleAndMetadata.Client
 		/// </summary>
 		public override void Close()
         {
-            // Sources are stopped and closed before Maxime and the renderer are released, because
-            // their callbacks draw through the renderer. Saved properties are written before
-            // Maxime is reset.
+            // Sources are stopped and closed before the overlay and the renderer are released,
+            // because their callbacks draw through the renderer. Saved properties are written
+            // before the overlay is reset.
             CloseMetadata();
             CloseVideo();
             SaveViewItemMgrParameters();
-            Maxime_Release();
+            VCAOverlay_Release();
             Renderer_Release();
             RemoveApplicationEventListeners();
         }
@@ -292,15 +292,15 @@ namespace OverlayRuleAndMetadata.Client
                 }
             }
 
-            // Maxime state is reset and the sources are reopened only when a different camera has
-            // been selected.
+            // The overlay state is reset and the sources are reopened only when a different camera
+            // has been selected.
             Boolean bUpdateCamRet = UpdateTargetCam();
             if (bUpdateCamRet)
             {
-                Maxime_ResetParameters();
+                VCAOverlay_ResetParameters();
 
-                Maxime_UpdateShapesToRenderer();
-                Maxime_UpdateVCAOptionToRenderer();
+                VCAOverlay_UpdateShapesToRenderer();
+                VCAOverlay_UpdateVCAOptionToRenderer();
 
                 SendMessageToToolbarPlugin();
                 EnableMilestoneProtocol();
@@ -331,7 +331,7 @@ namespace OverlayRuleAndMetadata.Client
             // find empty channel for recorder
             Item emptyChannel = ((Item)WindowInformation.ViewAndLayoutItem).GetChildren()[Int32.Parse(_viewItemManager.FQID.ObjectIdString)];
 
-            Dictionary<string, bool> settings = Maxime_GetVCADisplayDict();
+            Dictionary<string, bool> settings = VCAOverlay_GetVCADisplayDict();
             Message message = new Message(OverlayRuleAndMetadataDefinition.SetVCADisplaySettings);
             message.Data = new OverlayRuleAndMetadataDefinition.VCASettingsMessageData()
             {
@@ -358,8 +358,8 @@ namespace OverlayRuleAndMetadata.Client
                     if (messageData.WindowFQID == null || messageData.WindowFQID.Equals(WindowInformation.Window.FQID))
                     {
                         // The settings are applied, then the options, then one redraw.
-                        Maxime_SetVCADisplayDict(messageData.Settings);
-                        Maxime_UpdateVCAOptionToRenderer();
+                        VCAOverlay_SetVCADisplayDict(messageData.Settings);
+                        VCAOverlay_UpdateVCAOptionToRenderer();
                         Renderer_OneFrame();
                     }
                 }
@@ -388,8 +388,8 @@ namespace OverlayRuleAndMetadata.Client
             // drawn over recorded or setup video.
             if (mode == Mode.ClientPlayback || mode == Mode.ClientSetup)
             {
-                Maxime_ClearMetadataShapes();
-                Maxime_UpdateShapesToRenderer();
+                VCAOverlay_ClearMetadataShapes();
+                VCAOverlay_UpdateShapesToRenderer();
             }
 
             // Because StartVideo awaits with ConfigureAwait(false), StartMetadata can continue on
@@ -497,7 +497,7 @@ namespace OverlayRuleAndMetadata.Client
 
         #endregion Public Properties
 
-        #region Maxime
+        #region VCAOverlay
 
         #region Window
 
@@ -567,7 +567,7 @@ namespace OverlayRuleAndMetadata.Client
             this.ResumeLayout(false);
         }
         #endregion
-        #endregion Maxime
+        #endregion VCAOverlay
 
         // IP Camera-Follow Milestone Protocol
         private void EnableMilestoneProtocol()
@@ -659,26 +659,26 @@ namespace OverlayRuleAndMetadata.Client
         // save VCA properties in plugin
         private void SaveProperty_VCADisplayOption()
         {
-            _viewItemManager.VCADisplayOption = m_maxime.ConvertVCAOptionToString();
+            _viewItemManager.VCADisplayOption = m_vcaOverlay.ConvertVCAOptionToString();
         }
 
         private void SaveViewItemManagerVCAProperties()
         {
-            _viewItemManager.VCARuleXml = m_maxime.VCARuleXml;
-            _viewItemManager.VCAProjectXml = m_maxime.VCAProjectXml;
-            _viewItemManager.VCADisplayOption = m_maxime.ConvertVCAOptionToString();
+            _viewItemManager.VCARuleXml = m_vcaOverlay.VCARuleXml;
+            _viewItemManager.VCAProjectXml = m_vcaOverlay.VCAProjectXml;
+            _viewItemManager.VCADisplayOption = m_vcaOverlay.ConvertVCAOptionToString();
         }
 
         private void LoadViewItemManagerVCAProperties()
         {
             // The stored rule, project and option strings are parsed back and then pushed to the
             // renderer.
-            m_maxime.ParseVCARuleXML(_viewItemManager.VCARuleXml);
-            m_maxime.ParseVCAProjectXML(_viewItemManager.VCAProjectXml);
-            m_maxime.ConvertStringToVCAOption(_viewItemManager.VCADisplayOption);
+            m_vcaOverlay.ParseVCARuleXML(_viewItemManager.VCARuleXml);
+            m_vcaOverlay.ParseVCAProjectXML(_viewItemManager.VCAProjectXml);
+            m_vcaOverlay.ConvertStringToVCAOption(_viewItemManager.VCADisplayOption);
 
-            Maxime_UpdateShapesToRenderer();
-            Maxime_UpdateVCAOptionToRenderer();
+            VCAOverlay_UpdateShapesToRenderer();
+            VCAOverlay_UpdateVCAOptionToRenderer();
         }
         #endregion VCA
 
@@ -864,7 +864,7 @@ namespace OverlayRuleAndMetadata.Client
                 if (content != null)
                 {
                     string xml = content.GetMetadataString();
-                    Maxime_ProcessMetadataString(xml);
+                    VCAOverlay_ProcessMetadataString(xml);
                 }
             }
             catch (Exception)
@@ -876,7 +876,7 @@ namespace OverlayRuleAndMetadata.Client
         {
             if ((arg1 != null) && (xml != null))
             {
-                Maxime_ProcessMetadataString(xml);
+                VCAOverlay_ProcessMetadataString(xml);
             }
         }
 
@@ -1005,107 +1005,107 @@ namespace OverlayRuleAndMetadata.Client
         #endregion Metadata
 
         #region Renderer
-        private void Maxime_Initial()
+        private void VCAOverlay_Initial()
         {
-            m_maxime.RepaintFunction = new EventHandler(Maxime_RepaintVCADataOnTimeout);
-            m_maxime.Libvca = new LibvcaWrapper();
+            m_vcaOverlay.RepaintFunction = new EventHandler(VCAOverlay_RepaintVCADataOnTimeout);
+            m_vcaOverlay.Libvca = new LibvcaWrapper();
         }
 
-        private void Maxime_Release()
+        private void VCAOverlay_Release()
         {
             // State is reset and the repaint callback detached before the library wrapper is
             // disposed.
-            m_maxime.ResetParameters();
-            m_maxime.RepaintFunction = null;
-            m_maxime.Libvca.Dispose();
-            m_maxime.Libvca = null;
+            m_vcaOverlay.ResetParameters();
+            m_vcaOverlay.RepaintFunction = null;
+            m_vcaOverlay.Libvca.Dispose();
+            m_vcaOverlay.Libvca = null;
         }
 
-        private void Maxime_ResetParameters()
+        private void VCAOverlay_ResetParameters()
         {
-            m_maxime.ResetParameters();
+            m_vcaOverlay.ResetParameters();
         }
 
-        private void Maxime_ClearMetadataShapes()
+        private void VCAOverlay_ClearMetadataShapes()
         {
-            m_maxime.ClearMetadataShapes();
+            m_vcaOverlay.ClearMetadataShapes();
         }
 
-        private void Maxime_SetVCADisplayDict(Dictionary<string, Boolean> settings)
+        private void VCAOverlay_SetVCADisplayDict(Dictionary<string, Boolean> settings)
         {
-            m_maxime.ConvertDictToVCAOption(settings);
+            m_vcaOverlay.ConvertDictToVCAOption(settings);
         }
 
-        private Dictionary<string, Boolean> Maxime_GetVCADisplayDict()
+        private Dictionary<string, Boolean> VCAOverlay_GetVCADisplayDict()
         {
-            return m_maxime.ConvertVCAOptionToDict();
+            return m_vcaOverlay.ConvertVCAOptionToDict();
         }
 
-        private void Maxime_ProcessMetadataString(string xml)
+        private void VCAOverlay_ProcessMetadataString(string xml)
         {
             // The frame is redrawn only when parsing succeeds and a rule or metadata shape
             // actually changed.
-            if (m_maxime.ParseMetadataXML(xml))
+            if (m_vcaOverlay.ParseMetadataXML(xml))
             {
-                if (Maxime_UpdateShapesToRenderer())
+                if (VCAOverlay_UpdateShapesToRenderer())
                 {
                     Renderer_OneFrame();
                 }
             }
         }
 
-        private void Maxime_UpdateVCAOptionToRenderer()
+        private void VCAOverlay_UpdateVCAOptionToRenderer()
         {
             // Options are applied first and then every shape list is resent, so all shapes are
             // redrawn under the new options.
-            if (m_maxime.VCAOptionChanged == true)
+            if (m_vcaOverlay.VCAOptionChanged == true)
             {
                 // Setup VCA Option at first.
-                RendererSetVCAOptionSafe(m_maxime.VCAOption);
+                RendererSetVCAOptionSafe(m_vcaOverlay.VCAOption);
 
-                RendererSetVCALineDetectionSafe(m_maxime.LineDetectionShapes);
-                RendererSetVCAFieldDetectionSafe(m_maxime.FieldDetectionShapes);
-                RendererSetVCAExclusiveAreaSafe(m_maxime.ExclusiveAreaShapes);
+                RendererSetVCALineDetectionSafe(m_vcaOverlay.LineDetectionShapes);
+                RendererSetVCAFieldDetectionSafe(m_vcaOverlay.FieldDetectionShapes);
+                RendererSetVCAExclusiveAreaSafe(m_vcaOverlay.ExclusiveAreaShapes);
 
-                RendererSetVCABoundingBox3DSafe(m_maxime.BoundingBox3DShapes);
-                RendererSetVCAFaceSafe(m_maxime.FaceShapes);
-                RendererSetVCAVehicleSafe(m_maxime.VehicleShapes);
-                RendererSetVCACellMotionSafe(m_maxime.CellMotionShapes);
+                RendererSetVCABoundingBox3DSafe(m_vcaOverlay.BoundingBox3DShapes);
+                RendererSetVCAFaceSafe(m_vcaOverlay.FaceShapes);
+                RendererSetVCAVehicleSafe(m_vcaOverlay.VehicleShapes);
+                RendererSetVCACellMotionSafe(m_vcaOverlay.CellMotionShapes);
 
                 // The flag is cleared before the bitmap rebuild. Later calls do nothing until the
                 // option changes again.
-                m_maxime.VCAOptionChanged = false;
+                m_vcaOverlay.VCAOptionChanged = false;
 
                 RendererVCAUpdateBitmapSafe();
             }
         }
 
-        private Boolean Maxime_UpdateShapesToRenderer()
+        private Boolean VCAOverlay_UpdateShapesToRenderer()
         {
             // The result is captured before the flags are cleared. Metadata that changed but is
             // not yet complete stays flagged and is pushed on a later call, while the bitmap is
             // still refreshed now.
-            bool bRetVal = m_maxime.RuleChanged || m_maxime.MetaDataChanged;
+            bool bRetVal = m_vcaOverlay.RuleChanged || m_vcaOverlay.MetaDataChanged;
 
-            if (m_maxime.RuleChanged == true)
+            if (m_vcaOverlay.RuleChanged == true)
             {
-                RendererSetVCALineDetectionSafe(m_maxime.LineDetectionShapes);
-                RendererSetVCAFieldDetectionSafe(m_maxime.FieldDetectionShapes);
-                RendererSetVCAExclusiveAreaSafe(m_maxime.ExclusiveAreaShapes);
+                RendererSetVCALineDetectionSafe(m_vcaOverlay.LineDetectionShapes);
+                RendererSetVCAFieldDetectionSafe(m_vcaOverlay.FieldDetectionShapes);
+                RendererSetVCAExclusiveAreaSafe(m_vcaOverlay.ExclusiveAreaShapes);
 
-                m_maxime.RuleChanged = false;
+                m_vcaOverlay.RuleChanged = false;
             }
 
             // Metadata shapes go to the renderer only once the parsed metadata is complete, so a
             // partial frame does not replace the drawn objects.
-            if (m_maxime.MetaDataChanged == true && m_maxime.IsMetaDataCompleted)
+            if (m_vcaOverlay.MetaDataChanged == true && m_vcaOverlay.IsMetaDataCompleted)
             {
-                RendererSetVCABoundingBox3DSafe(m_maxime.BoundingBox3DShapes);
-                RendererSetVCAFaceSafe(m_maxime.FaceShapes);
-                RendererSetVCAVehicleSafe(m_maxime.VehicleShapes);
-                RendererSetVCACellMotionSafe(m_maxime.CellMotionShapes);
+                RendererSetVCABoundingBox3DSafe(m_vcaOverlay.BoundingBox3DShapes);
+                RendererSetVCAFaceSafe(m_vcaOverlay.FaceShapes);
+                RendererSetVCAVehicleSafe(m_vcaOverlay.VehicleShapes);
+                RendererSetVCACellMotionSafe(m_vcaOverlay.CellMotionShapes);
 
-                m_maxime.MetaDataChanged = false;
+                m_vcaOverlay.MetaDataChanged = false;
             }
 
             if (bRetVal == true)
@@ -1116,13 +1116,13 @@ namespace OverlayRuleAndMetadata.Client
         }
 
         /// <summary>
-        /// This runs as the Maxime RepaintFunction. It resends only the line and field detection
-        /// rules before redrawing.
+        /// This runs as the overlay's RepaintFunction. It resends only the line and field
+        /// detection rules before redrawing.
         /// </summary>
-        private void Maxime_RepaintVCADataOnTimeout(System.Object sender, EventArgs e)
+        private void VCAOverlay_RepaintVCADataOnTimeout(System.Object sender, EventArgs e)
         {
-            RendererSetVCALineDetectionSafe(m_maxime.LineDetectionShapes);
-            RendererSetVCAFieldDetectionSafe(m_maxime.FieldDetectionShapes);
+            RendererSetVCALineDetectionSafe(m_vcaOverlay.LineDetectionShapes);
+            RendererSetVCAFieldDetectionSafe(m_vcaOverlay.FieldDetectionShapes);
 
             RendererVCAUpdateBitmapSafe();
 
@@ -2058,14 +2058,14 @@ namespace OverlayRuleAndMetadata.Client
                 // Live cell motion is treated as stale when the same non-empty ActiveCells string
                 // is seen on two consecutive 1500 ms ticks. Unchanged cells are therefore cleared
                 // after between 1.5 and 3 seconds.
-                if (m_maxime.CellMotionShapes.ActiveCells != "" && m_maxime.CellMotionShapes.ActiveCells == m_previousActiveCell)
+                if (m_vcaOverlay.CellMotionShapes.ActiveCells != "" && m_vcaOverlay.CellMotionShapes.ActiveCells == m_previousActiveCell)
                 {
-                    Maxime_ClearMetadataShapes();
-                    Maxime_UpdateShapesToRenderer();
+                    VCAOverlay_ClearMetadataShapes();
+                    VCAOverlay_UpdateShapesToRenderer();
 
                     Renderer_OneFrame();
                 }
-                m_previousActiveCell = m_maxime.CellMotionShapes.ActiveCells;
+                m_previousActiveCell = m_vcaOverlay.CellMotionShapes.ActiveCells;
             }
         }
 
@@ -2081,7 +2081,7 @@ namespace OverlayRuleAndMetadata.Client
                 }
                 // Any change of ActiveCells restarts the one-second window at the current frame
                 // time.
-                if (m_maxime.CellMotionShapes.ActiveCells != m_previousActiveCell)
+                if (m_vcaOverlay.CellMotionShapes.ActiveCells != m_previousActiveCell)
                 {
                     m_previousActiveCellDataTime = _videoPlaybackCurrentTimeInformation.CurrentTime;
                 }
@@ -2094,14 +2094,14 @@ namespace OverlayRuleAndMetadata.Client
                     // 10:00:01.2, and also at frame 09:59:59.2.
                     if(difference >= compareTimeSpan || difference <= -compareTimeSpan)
                     {
-                        if(m_maxime.CellMotionShapes.ActiveCells != "")
+                        if(m_vcaOverlay.CellMotionShapes.ActiveCells != "")
                         {
-                            Maxime_ClearMetadataShapes();
-                            Maxime_UpdateShapesToRenderer();
+                            VCAOverlay_ClearMetadataShapes();
+                            VCAOverlay_UpdateShapesToRenderer();
                         }
                     }
                 }
-                m_previousActiveCell = m_maxime.CellMotionShapes.ActiveCells;
+                m_previousActiveCell = m_vcaOverlay.CellMotionShapes.ActiveCells;
             }
         }
         #endregion MetadataTimer

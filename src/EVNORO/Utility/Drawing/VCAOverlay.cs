@@ -6,7 +6,7 @@ using EnhancerLib;
 using static EnhancerLib.Shapes;
 
 namespace EVNORO.Utility.Drawing {
-    internal class Maxime{
+    internal class VCAOverlay{
         public System.EventHandler RepaintFunction;
         public LibvcaWrapper Libvca;
 
