@@ -252,8 +252,8 @@ namespace EVNORO.Utility.Drawing {
             m_bMetaDataCompleted = false;
             // Bounding boxes are built against the current project, so a project entry that comes
             // earlier in the same packet is applied first.
-            UpdateMetataBoundingBox3DShapes(m_project, metadata.frame.objects);
-            UpdateMetataCellMotionShapes(metadata.frame.cellMotion);
+            UpdateMetadataBoundingBox3DShapes(m_project, metadata.frame.objects);
+            UpdateMetadataCellMotionShapes(metadata.frame.cellMotion);
             m_bMetaDataCompleted = true;
         }
 
@@ -423,22 +423,22 @@ namespace EVNORO.Utility.Drawing {
                 }
                 else if (rule1.ruleType == RuleType.MotionDetection)
                 {
-                    var vf1 = (RuleMotionDetection)rule1;
-                    var vf2 = (RuleMotionDetection)rule2;
+                    var motion1 = (RuleMotionDetection)rule1;
+                    var motion2 = (RuleMotionDetection)rule2;
 
-                    if (!vf1.ruleName.Equals(vf2.ruleName) || 
-                        !vf1.polygonStd.SequenceEqual(vf2.polygonStd)) return true;
+                    if (!motion1.ruleName.Equals(motion2.ruleName) || 
+                        !motion1.polygonStd.SequenceEqual(motion2.polygonStd)) return true;
                 }
                 else
                 {
-                    var vf1 = (RuleSmartVCA)rule1;
-                    var vf2 = (RuleSmartVCA)rule2;
+                    var field1 = (RuleSmartVCA)rule1;
+                    var field2 = (RuleSmartVCA)rule2;
 
-                    if (!vf1.ruleName.Equals(vf2.ruleName) || vf1.fields.Count != vf2.fields.Count) return true;
+                    if (!field1.ruleName.Equals(field2.ruleName) || field1.fields.Count != field2.fields.Count) return true;
 
-                    for (int j = 0; j < vf1.fields.Count; j++)
+                    for (int j = 0; j < field1.fields.Count; j++)
                     {
-                        if (!vf1.fields[j].SequenceEqual(vf2.fields[j])) return true;
+                        if (!field1.fields[j].SequenceEqual(field2.fields[j])) return true;
                     }
                 }
             }
@@ -495,15 +495,15 @@ namespace EVNORO.Utility.Drawing {
                     var det = new LineDetectionBuilder() { Name = line.ruleName, Line = _line };
                     if (det.Build() && det.Points.Count > 0)
                     {
-                        var look = new LineDetection();
-                        look.Name = det.Name;
-                        look.Points = det.Points;
-                        look.Triggered = false;
+                        var shape = new LineDetection();
+                        shape.Name = det.Name;
+                        shape.Points = det.Points;
+                        shape.Triggered = false;
                         // Each shape forwards its repaint requests through RepaintFunction.
                         // ClearRuleShapes removes that handler again, so RepaintFunction must not
                         // be reassigned while shapes exist, or the old handler stays attached.
-                        look.RepaintEvent += this.RepaintFunction;
-                        m_lineDetectionShapes.Add(look);
+                        shape.RepaintEvent += this.RepaintFunction;
+                        m_lineDetectionShapes.Add(shape);
                     }
                 }
             }
@@ -520,12 +520,12 @@ namespace EVNORO.Utility.Drawing {
                     var det = new FieldDetectionBuilder() { Name = field.ruleName, Field = _field };
                     if (det.Build() && det.Points.Count > 0)
                     {
-                        var look = new FieldDetection();
-                        look.Name = det.Name;
-                        look.Points = det.Points;
-                        look.Triggered = false;
-                        look.RepaintEvent += this.RepaintFunction;
-                        m_fieldDetectionShapes.Add(look);
+                        var shape = new FieldDetection();
+                        shape.Name = det.Name;
+                        shape.Points = det.Points;
+                        shape.Triggered = false;
+                        shape.RepaintEvent += this.RepaintFunction;
+                        m_fieldDetectionShapes.Add(shape);
                     }
                 }
             }
@@ -533,20 +533,20 @@ namespace EVNORO.Utility.Drawing {
 
         private void AddRuleFieldDetectionShapes_MotionDetection(Rule rule)
         {
-            var vf = rule as RuleMotionDetection;
+            var motion = rule as RuleMotionDetection;
             // Scheduled motion detection rules get no shape, so their events have nothing to
             // highlight.
-            if (vf != null && !vf.isScheduled)
+            if (motion != null && !motion.isScheduled)
             {
-                var det = new FieldDetectionBuilder() { Name = vf.ruleName, Field = vf.polygonStd };
+                var det = new FieldDetectionBuilder() { Name = motion.ruleName, Field = motion.polygonStd };
                 if (det.Build() && det.Points.Count > 0)
                 {
-                    var look = new FieldDetection();
-                    look.Name = det.Name;
-                    look.Points = det.Points;
-                    look.Triggered = false;
-                    look.RepaintEvent += this.RepaintFunction;
-                    m_fieldDetectionShapes.Add(look);
+                    var shape = new FieldDetection();
+                    shape.Name = det.Name;
+                    shape.Points = det.Points;
+                    shape.Triggered = false;
+                    shape.RepaintEvent += this.RepaintFunction;
+                    m_fieldDetectionShapes.Add(shape);
                 }
             }
         }
@@ -576,14 +576,14 @@ namespace EVNORO.Utility.Drawing {
         {
             // The handlers are detached before the lists are cleared, so discarded shapes no
             // longer call back into the viewer.
-            foreach(LineDetection _guy in m_lineDetectionShapes)
+            foreach(LineDetection shape in m_lineDetectionShapes)
             {
-                _guy.RepaintEvent -= this.RepaintFunction;
+                shape.RepaintEvent -= this.RepaintFunction;
             }
 
-            foreach (FieldDetection _guy in m_fieldDetectionShapes)
+            foreach (FieldDetection shape in m_fieldDetectionShapes)
             {
-                _guy.RepaintEvent -= this.RepaintFunction;
+                shape.RepaintEvent -= this.RepaintFunction;
             }
 
             m_lineDetectionShapes.Clear();
@@ -595,7 +595,7 @@ namespace EVNORO.Utility.Drawing {
         #endregion
 
         #region VCA Metadata Processing
-        private void UpdateMetataBoundingBox3DShapes(Project project, List<MetaDataObject> metadataObjects)
+        private void UpdateMetadataBoundingBox3DShapes(Project project, List<MetaDataObject> metadataObjects)
         {
             // Boxes and faces are rebuilt from scratch on every metadata frame. An object missing
             // from a frame therefore disappears at once.
@@ -637,16 +637,16 @@ namespace EVNORO.Utility.Drawing {
 
                 if (box.Build())
                 {
-                    var look = new BoundingBox3D();
-                    look.ID = box.ID;
-                    look.Origin = box.Origin;
-                    look.Peak = box.Peak;
-                    look.Height = box.Height;
-                    look.Speed = box.Speed;
-                    look.Durations = box.Durations;
-                    look.Points = box.Points;
-                    look.Loitering = false;
-                    m_boundingBox3DShapes.Add(look);
+                    var shape = new BoundingBox3D();
+                    shape.ID = box.ID;
+                    shape.Origin = box.Origin;
+                    shape.Peak = box.Peak;
+                    shape.Height = box.Height;
+                    shape.Speed = box.Speed;
+                    shape.Durations = box.Durations;
+                    shape.Points = box.Points;
+                    shape.Loitering = false;
+                    m_boundingBox3DShapes.Add(shape);
                 }
 
                 // A face shape is added whether or not its object's box built, so the face list
@@ -660,19 +660,19 @@ namespace EVNORO.Utility.Drawing {
 
                     if (face.Build())
                     {
-                        var look = new Face();
-                        look.X = face.X;
-                        look.Y = face.Y;
-                        look.Width = face.Width;
-                        look.Height = face.Height;
-                        m_faceShapes.Add(look);
+                        var shape = new Face();
+                        shape.X = face.X;
+                        shape.Y = face.Y;
+                        shape.Width = face.Width;
+                        shape.Height = face.Height;
+                        m_faceShapes.Add(shape);
                     }
                 }
             }
 
         }
 
-        private void UpdateMetataCellMotionShapes(MetaDataCellMotion cellMotion)
+        private void UpdateMetadataCellMotionShapes(MetaDataCellMotion cellMotion)
         {
             if (cellMotion != null)
             {
@@ -700,7 +700,7 @@ namespace EVNORO.Utility.Drawing {
         #endregion 
 
         #region VCA Event Processing
-        private void SetBehaviroAlarmObjects(int fieldIndex, List<BehaviorAlarmObject> objects)
+        private void SetBehaviorAlarmObjects(int fieldIndex, List<BehaviorAlarmObject> objects)
         {
             if ((objects != null) && (objects.Count > 0))
             {
@@ -713,9 +713,9 @@ namespace EVNORO.Utility.Drawing {
                     };
                     if (builder.Build())
                     {
-                        var look = new Polygon();
-                        look.Points = builder.Points;
-                        list.Add(look);
+                        var shape = new Polygon();
+                        shape.Points = builder.Points;
+                        list.Add(shape);
                     }
                 }
                 // fieldIndex is the position in m_fieldDetectionShapes that the caller just
@@ -749,7 +749,7 @@ namespace EVNORO.Utility.Drawing {
                     // drawn inside the field.
                     if (eventInfo.ruleType == RuleType.MissingObjectDetection || eventInfo.ruleType == RuleType.UnattendedObjectDetection)
                     {
-                        SetBehaviroAlarmObjects(i, eventInfo.objects);
+                        SetBehaviorAlarmObjects(i, eventInfo.objects);
                     }
                 }
             }
