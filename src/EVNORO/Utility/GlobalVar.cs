@@ -27,11 +27,7 @@ namespace EVNORO.Utility
     public const string BEHAVIOR_ALARM_INFO_TAG = "BehaviorAlarmInfo";
     public const string CROWD_DETECTION_TAG = "CrowdDetection";
     public const string LOITERING_DETECTION_TAG = "LoiteringDetection";
-    /// <summary>
-    /// Name spelling differs from its value; the value "IntrusionDetection" is what gets matched in
-    /// JSON.
-    /// </summary>
-    public const string INSTRUSION_DETECTION_TAG = "IntrusionDetection";
+    public const string INTRUSION_DETECTION_TAG = "IntrusionDetection";
     public const string LINE_CROSSING_DETECTION_TAG = "LineCrossingDetection";
     public const string MISSING_OBJECT_DETECTION_TAG = "MissingObjectDetection";
     public const string UNATTENDED_OBJECT_DETECTION_TAG = "UnattendedObjectDetection";

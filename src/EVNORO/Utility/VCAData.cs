@@ -82,7 +82,7 @@ namespace EVNORO.Utility
         private static readonly string[] RuleTypes = {
             GlobalVar.LINE_CROSSING_DETECTION_TAG, GlobalVar.EXCLUSIVE_AREA_TAG, GlobalVar.RUNNING_DETECTION_TAG,
             GlobalVar.SMART_TRACKING_DETECTION_TAG, GlobalVar.FACE_DETECTION_TAG, GlobalVar.UNATTENDED_OBJECT_DETECTION_TAG,
-            GlobalVar.MISSING_OBJECT_DETECTION_TAG, GlobalVar.INSTRUSION_DETECTION_TAG, GlobalVar.LOITERING_DETECTION_TAG,
+            GlobalVar.MISSING_OBJECT_DETECTION_TAG, GlobalVar.INTRUSION_DETECTION_TAG, GlobalVar.LOITERING_DETECTION_TAG,
             GlobalVar.CROWD_DETECTION_TAG, GlobalVar.MOTION_DETECTION_TAG };
 
         public VCARule(string dateTime) : base(dateTime)
