@@ -103,7 +103,7 @@ namespace EnhancerLib
                     RendererOption rroptionSetCtx = new RendererOption();
                     // A separate option struct carries the VCA context, so the stored m_rroption
                     // is left untouched by this step.
-                    rroptionSetCtx.Flags = (uint)512;
+                    rroptionSetCtx.Flags = (uint)RendererOptionFlag.OPTION_VCACONTEXT;
                     rroptionSetCtx.VcaContext = _VcaCtx;
                     EVNORORender_SetOption(m_libCtx, ref rroptionSetCtx);
 
@@ -173,7 +173,7 @@ namespace EnhancerLib
                     {
                         // Flags is overwritten in the stored option rather than combined with the
                         // value from SetOption, and it stays that way after this call returns.
-                        m_rroption.Flags = (uint)128;
+                        m_rroption.Flags = (uint)RendererOptionFlag.OPTION_LIVESTATUSSTRING;
                         // The text buffer is pinned only for the duration of this fixed block, so
                         // the native option call has to be made inside it.
                         m_rroption.LiveStatParams.Text = (IntPtr)pLiveText;
@@ -229,7 +229,7 @@ namespace EnhancerLib
                     {
                         // This also replaces Flags and OutText in the stored option, which later
                         // SetLiveStatusText or SetOption calls will in turn overwrite.
-                        m_rroption.Flags = (uint)32;
+                        m_rroption.Flags = (uint)RendererOptionFlag.OPTION_OUTDISPLAYSTRING;
                         // The pointer into the pinned buffer stays valid only inside the fixed
                         // block, so the native call that reads it must be made before the block
                         // closes.
@@ -241,7 +241,7 @@ namespace EnhancerLib
                 // The draw path is chosen from the option last stored by SetOption. Only a bEnable
                 // value of exactly 1 takes the fisheye path; any other value draws through the
                 // plain path.
-                if (m_rroption.FisheyeOption.bEnable == (uint)1)
+                if (m_rroption.FisheyeOption.bEnable == 1)
                     ret = EVNORORenderFisheye_OneFrame(m_libCtx, m_hCtrl, 0);
                 else
                     ret = EVNORORender_OneFrame(m_libCtx, m_hCtrl, 0);
@@ -349,7 +349,7 @@ namespace EnhancerLib
                 // Starting from the current view keeps the present zoom. Only pan and tilt are
                 // replaced by the values converted from the picture point.
                 RendererFisheyePTZ position = GetPanTiltZoom();
-                EVNORORenderFisheye_InVPicturePointToPanTilt(m_libCtx, (int)iXi, (int)iYi, ref position.Pan, ref position.Tilt);
+                EVNORORenderFisheye_InVPicturePointToPanTilt(m_libCtx, iXi, iYi, ref position.Pan, ref position.Tilt);
                 return position;
             }
             catch (Exception e)
@@ -408,7 +408,7 @@ namespace EnhancerLib
         {
             try
             {
-                EVNORORenderFisheye_MouseClickEvent(m_libCtx, (int)x, (int)y);
+                EVNORORenderFisheye_MouseClickEvent(m_libCtx, x, y);
             }
             catch (Exception e)
             {
@@ -420,7 +420,7 @@ namespace EnhancerLib
         {
             try
             {
-                EVNORORenderFisheye_MouseReleaseEvent(m_libCtx, (int)x, (int)y);
+                EVNORORenderFisheye_MouseReleaseEvent(m_libCtx, x, y);
             }
             catch (Exception e)
             {
@@ -437,7 +437,7 @@ namespace EnhancerLib
                 // the cached m_ptz.
                 RendererFisheyePTZ position = new RendererFisheyePTZ();
                 EVNORORenderFisheye_GetPanTiltZoom(m_libCtx, ref position.Pan, ref position.Tilt, ref position.Zoom);
-                EVNORORenderFisheye_MouseMoveEvent(m_libCtx, (int)x, (int)y);
+                EVNORORenderFisheye_MouseMoveEvent(m_libCtx, x, y);
                 EVNORORenderFisheye_GetPanTiltZoom(m_libCtx, ref m_ptz.Pan, ref m_ptz.Tilt, ref m_ptz.Zoom);
                 // The floats are compared exactly. Both sides come from the same library query, so
                 // any movement at all counts as a change.
@@ -542,8 +542,7 @@ namespace EnhancerLib
         /// </summary>
         public void SetVCADefaultOption()
         {
-            RendererVCAOption option = GetVCADefaultOption();
-            SetVCAOption(option);
+            SetVCAOption(GetVCADefaultOption());
         }
 
         /// <summary>

@@ -64,7 +64,7 @@ namespace EnhancerLib
                 // A terminating NUL is appended so the text reaches the native side as a C string.
                 // For example, a rule named "Door" is sent as "Door\0".
                 vcaLine.RuleName = shapes[i].Name + "\0";
-                vcaLine.Triggered = shapes[i].Triggered ? (int)1 : (int)0;
+                vcaLine.Triggered = shapes[i].Triggered ? 1 : 0;
                 vcaLine.DirectionText = shapes[i].DirectionText + "\0";
 
                 // Only a line with exactly three points is copied. With any other count Points
@@ -169,11 +169,11 @@ namespace EnhancerLib
                 RendererVCACounting vcaRule = new RendererVCACounting();
 
                 vcaRule.RuleName = shapes[i].Name + "\0";
-                vcaRule.Triggered = shapes[i].Triggered ? (int)1 : (int)0;
+                vcaRule.Triggered = shapes[i].Triggered ? 1 : 0;
                 // TotalIn and TotalOut are copied as they stand. A value that has wrapped past
                 // int.MaxValue shows as negative.
-                vcaRule.TotalIn = (int)shapes[i].TotalIn;
-                vcaRule.TotalOut = (int)shapes[i].TotalOut;
+                vcaRule.TotalIn = shapes[i].TotalIn;
+                vcaRule.TotalOut = shapes[i].TotalOut;
 
                 if (shapes[i].Points.Count == 3)
                 {
@@ -197,9 +197,9 @@ namespace EnhancerLib
                 RendererVCAFlowPathCounting vcaRule = new RendererVCAFlowPathCounting();
 
                 vcaRule.RuleName = shapes[i].Name + "\0";
-                vcaRule.Triggered = shapes[i].Triggered ? (int)1 : (int)0;
-                vcaRule.TotalIn = (int)shapes[i].TotalIn;
-                vcaRule.TotalOut = (int)shapes[i].TotalOut;
+                vcaRule.Triggered = shapes[i].Triggered ? 1 : 0;
+                vcaRule.TotalIn = shapes[i].TotalIn;
+                vcaRule.TotalOut = shapes[i].TotalOut;
 
                 // A flow path is sent only when it has exactly 14 points. Other counts leave
                 // Points unassigned.
@@ -283,7 +283,7 @@ namespace EnhancerLib
                 vcaBox.Top = shapes[i].Top;
                 vcaBox.Right = shapes[i].Right;
                 vcaBox.Bottom = shapes[i].Bottom;
-                vcaBox.Loitering = shapes[i].Loitering ? (int)1 : (int)0;
+                vcaBox.Loitering = shapes[i].Loitering ? 1 : 0;
 
                 vcaBoundingBox.Add(vcaBox);
             }
@@ -307,7 +307,7 @@ namespace EnhancerLib
                 vcaBox.Speed = shapes[i].Speed;
                 vcaBox.Origin = shapes[i].Origin;
                 vcaBox.Peak = shapes[i].Peak;
-                vcaBox.Loitering = shapes[i].Loitering ? (int)1 : (int)0;
+                vcaBox.Loitering = shapes[i].Loitering ? 1 : 0;
 
                 // A 3D box is sent with its corners only when it has exactly 8 points, which
                 // matches the eight-point LibvcaBoundingBox layout.
