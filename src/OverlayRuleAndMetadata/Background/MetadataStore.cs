@@ -27,7 +27,7 @@ namespace OverlayRuleAndMetadata.Background
     internal class MetadataStore
     {
         public object SearchCriteria { get; set; } = new object();
-        private readonly Queue<MetadataContent> _matadatas = new Queue<MetadataContent>();
+        private readonly Queue<MetadataContent> _metadatas = new Queue<MetadataContent>();
         private readonly object _lock = new object();
         private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
         private Guid _metadataObjectsShapeId;
@@ -51,7 +51,7 @@ namespace OverlayRuleAndMetadata.Background
             Stop();
             lock (_lock)
             {
-                _matadatas.Clear();
+                _metadatas.Clear();
             }
             _libvca.Dispose();
             _libvca = null;
@@ -61,7 +61,7 @@ namespace OverlayRuleAndMetadata.Background
 
         public MetadataPlaybackSource PlaybackSource { get; set; }
 
-        public int Count => _matadatas.Count;
+        public int Count => _metadatas.Count;
 
         public PlaybackTimeInformationData PlaybackMetadataTimeInfo { get; set; }
 
@@ -75,7 +75,7 @@ namespace OverlayRuleAndMetadata.Background
             {
                 if (value != null)
                 {
-                    _matadatas.Enqueue(value);
+                    _metadatas.Enqueue(value);
                 }
                 Monitor.Pulse(_lock);
             }
@@ -158,7 +158,7 @@ namespace OverlayRuleAndMetadata.Background
                 {
                     // Waits for a pulse when empty; after waking the queue may still be empty, in
                     // which case the dequeue throws and the loop continues.
-                    if (_matadatas.Count == 0)
+                    if (_metadatas.Count == 0)
                     {
                         Monitor.Wait(_lock);
                     }
@@ -168,7 +168,7 @@ namespace OverlayRuleAndMetadata.Background
                     MetadataContent xMetadata;
                     try
                     {
-                        xMetadata = _matadatas.Dequeue();
+                        xMetadata = _metadatas.Dequeue();
                     }
                     catch (Exception)
                     {
@@ -185,7 +185,7 @@ namespace OverlayRuleAndMetadata.Background
                         }
                         // Parse or validation failures are swallowed so one bad record does not
                         // stop the worker; clearing and rule drawing still run afterwards.
-                        data.Events.ForEach(Proc);;
+                        data.Events.ForEach(Proc);
                     }
                     catch (Exception)
                     {
@@ -240,10 +240,10 @@ namespace OverlayRuleAndMetadata.Background
             var criteria = SearchCriteria as Dictionary<string, object>;
             if (criteria != null)
             {
-                object routeType;
-                if (criteria.TryGetValue("ruleType", out routeType) && routeType is SmartSearchRuleType)
+                object ruleTypeValue;
+                if (criteria.TryGetValue("ruleType", out ruleTypeValue) && ruleTypeValue is SmartSearchRuleType)
                 {
-                    var ruleType = (SmartSearchRuleType)routeType;
+                    var ruleType = (SmartSearchRuleType)ruleTypeValue;
                     if (ruleType == SmartSearchRuleType.Line)
                     {
                         DrawSearchCriteriaLine(criteria);
