@@ -31,18 +31,18 @@ namespace OverlayRuleAndMetadata.Client
             {
                 // Shows the stored camera name on the button; without a camera the XAML text
                 // stays.
-                button1.Content = _viewItemManager.SelectedCamera.Name;
+                cameraButton.Content = _viewItemManager.SelectedCamera.Name;
             }
 
             // Assigning IsChecked raises Checked or Unchecked, which writes the same value back to
             // the manager; the manager ignores an unchanged value.
-            checkBox1.IsChecked = _viewItemManager.SetRecordingServerAsNTPServer;
+            ntpServerCheckBox.IsChecked = _viewItemManager.SetRecordingServerAsNTPServer;
         }
         public override void Close()
         {
         }
 
-        private void button1_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void cameraButton_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             ItemPickerForm itemPicker = new ItemPickerForm();
             itemPicker.KindFilter = Kind.Camera;
@@ -56,20 +56,20 @@ namespace OverlayRuleAndMetadata.Client
                 if (selectedItem != null)
                 {
                     _viewItemManager.SelectedCamera = selectedItem;
-                    button1.Content = _viewItemManager.SelectedCamera.Name;
+                    cameraButton.Content = _viewItemManager.SelectedCamera.Name;
                 }
             }
         }
 
-        private void checkBox1_Checked(object sender, System.Windows.RoutedEventArgs e)
+        private void ntpServerCheckBox_Checked(object sender, System.Windows.RoutedEventArgs e)
         {
             // Checked and Unchecked share this logic, so one flag write serves both events.
-            _viewItemManager.SetRecordingServerAsNTPServer = checkBox1.IsChecked.GetValueOrDefault();
+            _viewItemManager.SetRecordingServerAsNTPServer = ntpServerCheckBox.IsChecked.GetValueOrDefault();
         }
 
-        private void checkBox1_Unchecked(object sender, System.Windows.RoutedEventArgs e)
+        private void ntpServerCheckBox_Unchecked(object sender, System.Windows.RoutedEventArgs e)
         {
-            _viewItemManager.SetRecordingServerAsNTPServer = checkBox1.IsChecked.GetValueOrDefault();
+            _viewItemManager.SetRecordingServerAsNTPServer = ntpServerCheckBox.IsChecked.GetValueOrDefault();
         }
     }
     /// <summary>
