@@ -2,8 +2,6 @@ using System;
 using VideoOS.Platform;
 using VideoOS.Platform.Client;
 using VideoOS.Platform.ConfigurationItems;
-using VFQID = VideoOS.Platform.FQID;
-using VItem = VideoOS.Platform.Item;
 
 namespace OverlayRuleAndMetadata.Client
 {
@@ -44,7 +42,7 @@ namespace OverlayRuleAndMetadata.Client
             string embeddedCameraFQID = GetProperty(ClientControl.EmbeddedCameraFQIDProperty);
             if (!string.IsNullOrEmpty(embeddedCameraFQID))
             {
-                VFQID cameraFQID = new VFQID(embeddedCameraFQID);
+                FQID cameraFQID = new FQID(embeddedCameraFQID);
                 // Going through the SelectedCamera setter also finds the metadata and recording
                 // server, and writes the property back and saves again.
                 SelectedCamera = Configuration.Instance.GetItem(cameraFQID);
@@ -157,7 +155,7 @@ namespace OverlayRuleAndMetadata.Client
             set
             {
                 // True only when the new value differs from the old one.
-                bool changed = _setRecordingServerAsNTPServer == value ? false : true;
+                bool changed = _setRecordingServerAsNTPServer != value;
                 _setRecordingServerAsNTPServerIsChanged |= changed;
                 _setRecordingServerAsNTPServer = value;
                 if (changed)
@@ -196,7 +194,7 @@ namespace OverlayRuleAndMetadata.Client
         /// Depth-first search of folders for a camera matching the Guids in cameraFQID, then
         /// returns its first related item of kind Metadata.
         /// </summary>
-        private Item FindRelatedMetadata(Item parent, VFQID cameraFQID)
+        private Item FindRelatedMetadata(Item parent, FQID cameraFQID)
         {
             Item metadataItem = null;
             foreach (Item item in parent.GetChildren())

@@ -25,7 +25,7 @@ namespace OverlayRuleAndMetadata.Client
         /// Setting key to check box label; the order of entries gives the order of check boxes in
         /// the dialog.
         /// </summary>
-        private Dictionary<string, string> _checkBoxxesNameTextMap = new Dictionary<string, string>() {
+        private Dictionary<string, string> _checkBoxesNameTextMap = new Dictionary<string, string>() {
             { "ShowRule", "Show Rule" },
             { "ShowRuleName", "Show Rule Name" },
             { "ShowTrackingBlock", "Show Tracking Block" },
@@ -95,9 +95,7 @@ namespace OverlayRuleAndMetadata.Client
 
         private void ShowVcaDisplaySettings(bool enable)
         {
-            // Non-short-circuit & evaluates both sides; the result is the same as && here since
-            // both are plain booleans.
-            if (_vcaDisplaySettingsForm == null & enable)
+            if (_vcaDisplaySettingsForm == null && enable)
             {
                 CreateVCASettingsForm();
             }
@@ -146,7 +144,7 @@ namespace OverlayRuleAndMetadata.Client
             {
                 string key = setting.Key;
                 bool value = setting.Value;
-                if (_checkBoxxesNameTextMap.ContainsKey(key))
+                if (_checkBoxesNameTextMap.ContainsKey(key))
                 {
                     UpdateCheckBoxesSettingsMap(key, value);
                 }
@@ -355,7 +353,7 @@ namespace OverlayRuleAndMetadata.Client
             _checkBoxEnable.CheckedChanged += CheckBoxEnableCheckedChanged;
             _vcaDisplaySettingsForm.Controls.Add(_checkBoxEnable);
 
-            foreach (var nameText in _checkBoxxesNameTextMap)
+            foreach (var nameText in _checkBoxesNameTextMap)
             {
                 AddCheckBox(nameText.Key, nameText.Value);
             }
