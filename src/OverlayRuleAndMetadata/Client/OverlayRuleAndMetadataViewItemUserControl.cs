@@ -225,14 +225,14 @@ namespace OverlayRuleAndMetadata.Client
 
         private void SendMessageToShowToolbarPlugin()
         {
-            // find empty channel for recorder
-            Item emptyChannel = ((Item)WindowInformation.ViewAndLayoutItem).GetChildren()[Int32.Parse(_viewItemManager.FQID.ObjectIdString)];
+            // this view item in its view
+            Item viewItemInstance = ((Item)WindowInformation.ViewAndLayoutItem).GetChildren()[Int32.Parse(_viewItemManager.FQID.ObjectIdString)];
 
             Message message = new Message(OverlayRuleAndMetadataDefinition.ShowVCADisplaySettings);
             message.Data = new OverlayRuleAndMetadataDefinition.ShowVCASettingsMessageData()
             {
                 Enable = true,
-                ViewItemInstanceFQID = emptyChannel.FQID,
+                ViewItemInstanceFQID = viewItemInstance.FQID,
                 WindowFQID = WindowInformation.Window.FQID
             };
 
@@ -328,8 +328,8 @@ namespace OverlayRuleAndMetadata.Client
 
         private void SendMessageToToolbarPlugin()
         {
-            // find empty channel for recorder
-            Item emptyChannel = ((Item)WindowInformation.ViewAndLayoutItem).GetChildren()[Int32.Parse(_viewItemManager.FQID.ObjectIdString)];
+            // this view item in its view
+            Item viewItemInstance = ((Item)WindowInformation.ViewAndLayoutItem).GetChildren()[Int32.Parse(_viewItemManager.FQID.ObjectIdString)];
 
             Dictionary<string, bool> settings = VCAOverlay_GetVCADisplayDict();
             Message message = new Message(OverlayRuleAndMetadataDefinition.SetVCADisplaySettings);
@@ -337,7 +337,7 @@ namespace OverlayRuleAndMetadata.Client
             {
                 UserControlPanel = panel,
                 Settings = settings,
-                ViewItemInstanceFQID = emptyChannel.FQID,
+                ViewItemInstanceFQID = viewItemInstance.FQID,
                 WindowFQID = WindowInformation.Window.FQID
             };
 
@@ -346,14 +346,14 @@ namespace OverlayRuleAndMetadata.Client
 
         private object OnVCADisplaySettingsChanged(Message message, FQID destination, FQID source)
         {
-            Item emptyChannel = ((Item)WindowInformation.ViewAndLayoutItem).GetChildren()[Int32.Parse(_viewItemManager.FQID.ObjectIdString)];
+            Item viewItemInstance = ((Item)WindowInformation.ViewAndLayoutItem).GetChildren()[Int32.Parse(_viewItemManager.FQID.ObjectIdString)];
 
             OverlayRuleAndMetadataDefinition.VCASettingsMessageData messageData = message.Data as OverlayRuleAndMetadataDefinition.VCASettingsMessageData;
             if (messageData != null)
             {
                 // A null view item FQID or window FQID acts as a wildcard, so one message can
                 // update every matching overlay.
-                if (messageData.ViewItemInstanceFQID == null || messageData.ViewItemInstanceFQID.Equals(emptyChannel.FQID))
+                if (messageData.ViewItemInstanceFQID == null || messageData.ViewItemInstanceFQID.Equals(viewItemInstance.FQID))
                 {
                     if (messageData.WindowFQID == null || messageData.WindowFQID.Equals(WindowInformation.Window.FQID))
                     {
@@ -872,9 +872,9 @@ namespace OverlayRuleAndMetadata.Client
             }
         }
 
-        private void MetadataLiveReader_PluginFrameMetadataEvent(Item arg1, string xml)
+        private void MetadataLiveReader_PluginFrameMetadataEvent(Item item, string xml)
         {
-            if ((arg1 != null) && (xml != null))
+            if ((item != null) && (xml != null))
             {
                 VCAOverlay_ProcessMetadataString(xml);
             }
@@ -882,10 +882,10 @@ namespace OverlayRuleAndMetadata.Client
 
         private void OnMetadataPlaybackData(MetadataPlaybackData metadataPlaybackData)
         {
-            Item emptyChannel = VideoOS.Platform.Configuration.Instance.GetItem(_viewItemManager.RelatedMetadata.FQID);
+            Item metadata = VideoOS.Platform.Configuration.Instance.GetItem(_viewItemManager.RelatedMetadata.FQID);
             _metadataPlaybackCurrentTimeInformation = new PlaybackTimeInformationData()
             {
-                Item = emptyChannel.FQID,
+                Item = metadata.FQID,
                 PreviousTime = metadataPlaybackData.PreviousDateTime ?? metadataPlaybackData.DateTime.AddMilliseconds(-1),
                 CurrentTime = metadataPlaybackData.DateTime,
                 NextTime = metadataPlaybackData.NextDateTime ?? metadataPlaybackData.DateTime.AddMilliseconds(1),
@@ -1235,8 +1235,7 @@ namespace OverlayRuleAndMetadata.Client
                 {
                     // m_Info holds the camera name set by OpenVideo and is passed to the renderer
                     // with every frame.
-                    string strInfo = m_Info;
-                    m_renderer.OneFrame(strInfo);
+                    m_renderer.OneFrame(m_Info);
                 }
             }
         }
@@ -1333,7 +1332,7 @@ namespace OverlayRuleAndMetadata.Client
                     int ySize = (int)(m_rrOption.InVPicture.Stride * m_rrOption.InVPicture.Height);
                     // Despite its name, uvSize is the offset of the V plane, not a plane size. It
                     // is the Y plane plus one quarter-size U plane: 307200 * 5 / 4 = 384000.
-                    int uvSize = (int)((ySize * 5) >> 2);
+                    int uvSize = (ySize * 5) >> 2;
 
                     pDst[(int)EnumYV12PictureID.YV12PictureIDY] = pData;
                     pDst[(int)EnumYV12PictureID.YV12PictureIDU] = pData + ySize;
@@ -1388,8 +1387,8 @@ namespace OverlayRuleAndMetadata.Client
             // The whole buffer is first set to 128 and only then is the Y part set to 0. The
             // result is a black picture with neutral chroma. Swapping the two calls would leave
             // the Y plane at 128.
-            m_mmanager.SetMemoryByte((byte)128, pData, (int)bufferSize);
-            m_mmanager.SetMemoryByte((byte)0, pData, (int)ySizeOut);
+            m_mmanager.SetMemoryByte(128, pData, (int)bufferSize);
+            m_mmanager.SetMemoryByte(0, pData, (int)ySizeOut);
         }
 
         private void SetOutVPicture(int width, int height)
@@ -1418,8 +1417,7 @@ namespace OverlayRuleAndMetadata.Client
 
                     m_renderer.SetOption(m_rrOption);
 
-                    Size canvasSize = new Size(width, height);
-                    m_renderer.VcaSetOutputSize(canvasSize);
+                    m_renderer.VcaSetOutputSize(new Size(width, height));
                 }
             }
         }
@@ -1818,20 +1816,20 @@ namespace OverlayRuleAndMetadata.Client
 
         private void CheckLiveStatusFlags(EventArgs e)
         {
-            LiveStatusEventArgs real = e as LiveStatusEventArgs;
-            if (real != null)
+            LiveStatusEventArgs statusArgs = e as LiveStatusEventArgs;
+            if (statusArgs != null)
             {
                 TLiveStatusFlags status = new TLiveStatusFlags()
                 {
-                    bLiveStatusNone = (real.CurrentStatusFlags == StatusFlags.None),
-                    bLiveStatusMotion = ((real.CurrentStatusFlags & StatusFlags.Motion) == StatusFlags.Motion),
-                    bLiveStatusNotification = ((real.CurrentStatusFlags & StatusFlags.Notification) == StatusFlags.Notification),
-                    bLiveStatusOffline = ((real.CurrentStatusFlags & StatusFlags.CameraConnectionLost) == StatusFlags.CameraConnectionLost),
-                    bLiveStatusRec = ((real.CurrentStatusFlags & StatusFlags.Recording) == StatusFlags.Recording),
-                    bLiveStatusLiveFeed = ((real.CurrentStatusFlags & StatusFlags.LiveFeed) == StatusFlags.LiveFeed),
-                    bLiveStatusClientLive = ((real.CurrentStatusFlags & StatusFlags.ClientLiveStopped) == StatusFlags.ClientLiveStopped),
-                    bLiveStatusDBFail = ((real.CurrentStatusFlags & StatusFlags.DatabaseFail) == StatusFlags.DatabaseFail),
-                    bLiveStatusDiskFull = ((real.CurrentStatusFlags & StatusFlags.DiskFull) == StatusFlags.DiskFull),
+                    bLiveStatusNone = (statusArgs.CurrentStatusFlags == StatusFlags.None),
+                    bLiveStatusMotion = ((statusArgs.CurrentStatusFlags & StatusFlags.Motion) == StatusFlags.Motion),
+                    bLiveStatusNotification = ((statusArgs.CurrentStatusFlags & StatusFlags.Notification) == StatusFlags.Notification),
+                    bLiveStatusOffline = ((statusArgs.CurrentStatusFlags & StatusFlags.CameraConnectionLost) == StatusFlags.CameraConnectionLost),
+                    bLiveStatusRec = ((statusArgs.CurrentStatusFlags & StatusFlags.Recording) == StatusFlags.Recording),
+                    bLiveStatusLiveFeed = ((statusArgs.CurrentStatusFlags & StatusFlags.LiveFeed) == StatusFlags.LiveFeed),
+                    bLiveStatusClientLive = ((statusArgs.CurrentStatusFlags & StatusFlags.ClientLiveStopped) == StatusFlags.ClientLiveStopped),
+                    bLiveStatusDBFail = ((statusArgs.CurrentStatusFlags & StatusFlags.DatabaseFail) == StatusFlags.DatabaseFail),
+                    bLiveStatusDiskFull = ((statusArgs.CurrentStatusFlags & StatusFlags.DiskFull) == StatusFlags.DiskFull),
                 };
                 m_tLiveStatus = status;
             }
@@ -1885,10 +1883,10 @@ namespace OverlayRuleAndMetadata.Client
 
         private void OnVideoPlaybackData(BitmapData bitmapData)
         {
-            Item emptyChannel = VideoOS.Platform.Configuration.Instance.GetItem(_viewItemManager.SelectedCamera.FQID);
+            Item camera = VideoOS.Platform.Configuration.Instance.GetItem(_viewItemManager.SelectedCamera.FQID);
             _videoPlaybackCurrentTimeInformation = new PlaybackTimeInformationData()
             {
-                Item = emptyChannel.FQID,
+                Item = camera.FQID,
                 PreviousTime = bitmapData.PreviousDateTime,
                 CurrentTime = bitmapData.DateTime,
                 NextTime = bitmapData.NextDateTime
